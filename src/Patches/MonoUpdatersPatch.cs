@@ -1,0 +1,12 @@
+using HarmonyLib;
+using ValheimMod.Monobehaviours;
+
+namespace ValheimMod.Patches
+{
+    /// <summary>
+    /// Holds no patches.
+    /// </summary>
+    internal class MonoUpdatersPatch
+    {
+    }
+}
