@@ -69,11 +69,11 @@ namespace ValheimMod
             return null;
         }
 
-        public static ScriptableObject GetScriptableObject(string name)
+        public static StatusEffect GetScriptableObject(string name)
         {
             string prefabPath = ScriptableObjectPathPrefix + name + ".asset";
             AssetBundle assetBundle = GetAssetBundleFromResources(AssetBundleName);
-            return assetBundle.LoadAsset<ScriptableObject>(prefabPath);
+            return assetBundle.LoadAsset<StatusEffect>(prefabPath);
         }
 
         public static Mesh GetMesh(string containerName, string meshName)

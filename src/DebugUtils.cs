@@ -95,8 +95,8 @@ namespace ValheimMod
 				obj.transform.position
 			}));
 			Debug.Log(string.Format("{0}Layer: {1}, name: {2}", prefix, obj.layer, LayerMask.LayerToName(obj.layer)));
-			Component[] components = obj.GetComponents(typeof(Component));
-			foreach (Component component in components)
+			UnityEngine.Component[] components = obj.GetComponents(typeof(UnityEngine.Component));
+			foreach (UnityEngine.Component component in components)
 			{
 				// Transform entries are skipped because every GameObject has one.
 				if (!component.ToString().Contains("(UnityEngine.Transform)"))

@@ -1,6 +1,5 @@
 using ValheimMod.Monobehaviours;
 using ValheimMod.Patches;
-using ValheimMod.Items;
 using HarmonyLib;
 using UnityEngine;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using ValheimMod.Monobehaviours;
 using ValheimMod.Patches;
-using ValheimMod.Items;
 using HarmonyLib;
 using System;
 using UnityEngine;

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using ValheimMod.Monobehaviours.GUIElements;
 using ValheimMod.Patches;
 using ValheimMod.Setup;
-using ValheimMod.Utils;
 using static ValheimMod.Patches.EnvManPatch;
 
 namespace ValheimMod.Monobehaviours
@@ -95,11 +93,11 @@ namespace ValheimMod.Monobehaviours
 			}
 
 
-            if (Player.m_localPlayer != null && Utils.Utils.GetMainCamera() != null)
+            if (Player.m_localPlayer != null && Utils.GetMainCamera() != null)
             {
 				// In free-fly the camera position stands in for the player.
-				Vector3 ourPosition = GameCamera.InFreeFly() ? Utils.Utils.GetMainCamera().transform.position : Player.m_localPlayer.transform.position;
-				float magnitudeSqr = Utils.Utils.DistanceXZ(transform.position, ourPosition);
+				Vector3 ourPosition = GameCamera.InFreeFly() ? Utils.GetMainCamera().transform.position : Player.m_localPlayer.transform.position;
+				float magnitudeSqr = Utils.DistanceXZ(transform.position, ourPosition);
 				// Shell snow plays only within the configured range beyond the dome edge. Radius
 				// 10 and range 40 gives 50.
 				if (magnitudeSqr < ConfigLoader.getFloat("CanopyRune-weatherParticleActiveRange") + effectRadius)
@@ -159,7 +157,7 @@ namespace ValheimMod.Monobehaviours
             {
 				return true;
             }
-			bool thingAboveCanopy = location.y <= transform.position.y && Utils.Utils.DistanceXZ(location, transform.position) < effectRadius;
+			bool thingAboveCanopy = location.y <= transform.position.y && Utils.DistanceXZ(location, transform.position) < effectRadius;
 			return thingAboveCanopy;
 		}
 
@@ -184,7 +182,7 @@ namespace ValheimMod.Monobehaviours
 			float closestRuneDist = float.MaxValue;
 			foreach (CanopyRune rune in allInstances)
 			{
-				float runeDist = Utils.Utils.DistanceSqr(rune.transform.position, location);
+				float runeDist = Utils.DistanceSqr(rune.transform.position, location);
 				if (runeDist < closestRuneDist)
 				{
 					closestRune = rune;
