@@ -32,6 +32,15 @@ namespace ValheimMod.Monobehaviours
         /// </summary>
         private static HashSet<RuneProjector> allProjectors = new HashSet<RuneProjector>();
 
+        /// <summary>
+        /// Runes this close to a destroyed standing stone may have been engraved on it; one is held
+        /// while a standing stone's collider is within SupportReach of it. The check waits until the
+        /// stone is gone.
+        /// </summary>
+        private const float SupportCheckRadius = 10f;
+        private const float SupportReach = 0.5f;
+        private const float SupportCheckDelay = 0.1f;
+
         public enum RunePlacementBehavior { PieceOnly, StandingStoneOnly, BreakableStoneOnly, GroundOnly, Anywhere };
 
         private Vector3 originalScale;
@@ -155,6 +164,37 @@ namespace ValheimMod.Monobehaviours
                 }
             }
             return false;
+        }
+
+        /// <summary>
+        /// Called as a standing stone is destroyed, while it still stands: each rune engraved near
+        /// the position checks, once the stone is gone, whether a standing stone still holds it,
+        /// and removes itself if none does.
+        /// </summary>
+        public static void checkSupportDestroyedNearPosition(Vector3 position)
+        {
+            foreach (RuneProjector projector in allProjectors)
+            {
+                ZNetView view = projector.GetComponent<ZNetView>();
+                if (projector.placementBehavior == RunePlacementBehavior.StandingStoneOnly && view != null && view.IsValid() &&
+                    Vector3.Distance(projector.transform.position, position) < SupportCheckRadius)
+                {
+                    projector.Invoke(nameof(removeIfUnsupported), SupportCheckDelay);
+                }
+            }
+        }
+
+        private void removeIfUnsupported()
+        {
+            foreach (Collider collider in Physics.OverlapSphere(transform.position, SupportReach))
+            {
+                if (!ValheimMod.isChild(transform, collider.transform) && ValheimMod.anyPrefixInTree(collider.gameObject, ValheimMod.standingStoneNames))
+                {
+                    return;
+                }
+            }
+            Debug.Log("Rune " + Utils.GetPrefabName(gameObject) + " lost its standing stone, removing.");
+            ZNetScene.instance.Destroy(gameObject);
         }
 
         public void setIntensity(float intensity)

@@ -46,12 +46,31 @@ namespace ValheimMod.Patches
             RuneStone[] runeStones = Resources.FindObjectsOfTypeAll<RuneStone>();
             foreach (RuneStone stone in runeStones)
             {
+                setAccumulatorOnRuneStone(stone, active);
+            }
+        }
+
+        /// <summary>
+        /// What setAccumulatorOnRuneStones(true) does, for one stone; nothing while the mod is
+        /// disabled.
+        /// </summary>
+        public static void addRunicEnergyAccumulator(GameObject runeStoneObj)
+        {
+            if (ValheimMod.isModEnabled)
+            {
+                setAccumulatorOnRuneStone(runeStoneObj.GetComponent<RuneStone>(), true);
+            }
+        }
+
+        private static void setAccumulatorOnRuneStone(RuneStone stone, bool active)
+        {
+            {
 
                 //Avoid boss stones
                 if (stone.gameObject.name.Contains("BossStone_"))
                 {
                     Debug.Log("Skipping " + stone.gameObject.name);
-                    continue;
+                    return;
                 }
 
                 //adjust boss mesh material color to be gray (only for dragon boss currently)
