@@ -13,11 +13,12 @@ namespace ValheimMod.Monobehaviours
         private const float SurfaceThickness = 0.1f;
 
         /// <summary>
-        /// Gives every water volume in the world a surface collider, once.
+        /// Gives every water volume a surface collider, once; the prefabs get one too, so water that
+        /// zones spawn later has it.
         /// </summary>
         public static void addToWaterVolumes()
         {
-            foreach (WaterVolume volume in Object.FindObjectsOfType<WaterVolume>())
+            foreach (WaterVolume volume in Resources.FindObjectsOfTypeAll<WaterVolume>())
             {
                 if (volume.GetComponentInChildren<WaterSurfaceManager>() != null || volume.m_collider == null)
                 {

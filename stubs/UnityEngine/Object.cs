@@ -20,6 +20,7 @@ namespace UnityEngine
         private readonly int id = nextId++;
         internal bool destroyed;
         internal float destroyAt = -1;
+        internal virtual bool Doomed => destroyAt >= 0 && destroyAt <= Time.time + 1E-06f;
         private string objName = "";
 
         public HideFlags hideFlags;
@@ -124,6 +125,7 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
+        internal bool DoomedInTree => Doomed || (transform.parent != null && transform.parent.gameObject.DoomedInTree);
         public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && !asset && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -285,6 +287,7 @@ namespace UnityEngine
     public class Component : Object
     {
         internal GameObject go;
+        internal override bool Doomed => base.Doomed || go.DoomedInTree;
         public GameObject gameObject => go;
         public Transform transform => go.transform;
         public override string name { get => go.name; set => go.name = value; }
@@ -564,7 +567,8 @@ namespace UnityEngine
             return behaviours;
         }
 
-        private static bool Runs(Behaviour b) => !b.destroyed && b.enabled && b.gameObject.activeInHierarchy;
+        /// <summary>A script that is destroyed, or is to be destroyed at the end of this frame, runs no more.</summary>
+        private static bool Runs(Behaviour b) => !b.destroyed && !b.Doomed && b.enabled && b.gameObject.activeInHierarchy;
 
         internal static void EndOfFrame()
         {

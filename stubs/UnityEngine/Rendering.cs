@@ -137,13 +137,15 @@ namespace UnityEngine
             return new Mesh { name = name, verts = verts, triangles = (int[])triangles.Clone(), normals = (Vector3[])normals.Clone(), uv = (Vector2[])uv.Clone(), isReadable = isReadable, bounds = bounds };
         }
 
-        /// <summary>An axis-aligned box of the given size around the origin: the blank placeholder shape.</summary>
-        public static Mesh Box(Vector3 size)
+        /// <summary>An axis-aligned box: the blank placeholder shape.</summary>
+        public static Mesh Box(Vector3 size) => Box(size, Vector3.zero);
+
+        public static Mesh Box(Vector3 size, Vector3 center)
         {
             var mesh = new Mesh { name = "Box" };
             Vector3 e = size / 2;
             var v = new List<Vector3>();
-            for (int i = 0; i < 8; i++) v.Add(new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z));
+            for (int i = 0; i < 8; i++) v.Add(center + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z));
             mesh.vertices = v.ToArray();
             mesh.normals = v.Select(p => p.normalized).ToArray();
             mesh.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };

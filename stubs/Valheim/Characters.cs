@@ -690,13 +690,13 @@ public class WaterVolume : MonoBehaviour
 {
     private static readonly List<WaterVolume> s_instances = new List<WaterVolume>();
     public MeshRenderer m_waterSurface;
-    public BoxCollider m_collider;
+    public Collider m_collider;
     public float m_waveHeight = 0.5f;
 
     private void Awake()
     {
         s_instances.Add(this);
-        if (m_collider == null) m_collider = GetComponent<BoxCollider>();
+        if (m_collider == null) m_collider = GetComponent<Collider>();
     }
 
     private void OnDestroy() => s_instances.Remove(this);

@@ -27,11 +27,9 @@ public class Heightmap : MonoBehaviour, IRaycastShape
 
     private static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
 
-    public int m_width = 32;
+    public int m_width = 64;
     public float m_scale = 1;
     public Biome m_biome = Biome.Meadows;
-    /// <summary>Gives the generated height at a world point; the world boot sets it.</summary>
-    public Func<float, float, float> m_generator = (x, z) => 30;
     private List<float> m_heights = new List<float>();
     private HeightmapBuilder.HMBuildData m_buildData;
     private TerrainComp m_terrainCompiler;
@@ -53,13 +51,14 @@ public class Heightmap : MonoBehaviour, IRaycastShape
     /// <summary>Builds the base heights from the generator, then applies the edits.</summary>
     public void Regenerate()
     {
+        m_biome = WorldGenerator.GetBiome(transform.position.x, transform.position.z);
         m_buildData = new HeightmapBuilder.HMBuildData { m_center = transform.position, m_width = m_width, m_scale = m_scale, m_biome = m_biome };
         for (int y = 0; y <= m_width; y++)
         {
             for (int x = 0; x <= m_width; x++)
             {
                 Vector3 v = VertexPosition(x, y);
-                m_buildData.m_baseHeights.Add(m_generator(v.x, v.z));
+                m_buildData.m_baseHeights.Add(WorldGenerator.GetHeight(v.x, v.z));
             }
         }
         Poke(false);
@@ -162,10 +161,7 @@ public class Heightmap : MonoBehaviour, IRaycastShape
         m_terrainCompiler = TerrainComp.FindFor(this);
         if (m_terrainCompiler == null)
         {
-            var go = new GameObject("_TerrainCompiler");
-            go.transform.position = transform.position;
-            go.AddComponent<ZNetView>();
-            m_terrainCompiler = go.AddComponent<TerrainComp>();
+            m_terrainCompiler = Instantiate(ZNetScene.instance.GetPrefab("_TerrainCompiler"), transform.position, Quaternion.identity).GetComponent<TerrainComp>();
         }
         return m_terrainCompiler;
     }
@@ -610,13 +606,17 @@ public class ClutterSystem : MonoBehaviour
     public int GetResetCount() => m_resets.Count;
 }
 
-/// <summary>Generates the world's zones: the terrain, and what the world spawns in them.</summary>
+/// <summary>Generates the world's zones: each a heightmap with its water, and what the world spawns in it.</summary>
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance { get; private set; }
     public float m_waterLevel = 30;
     public float m_zoneSize = 64;
-    /// <summary>The world content a zone spawns; the world boot fills it.</summary>
+    /// <summary>A zone's ground and water; its heightmap takes its heights from the world generator.</summary>
+    public GameObject m_zonePrefab;
+    /// <summary>Zones from -m_activeArea to m_activeArea around the origin are generated.</summary>
+    public int m_activeArea = 1;
+    /// <summary>What the world spawns: prefab, position (its height is put on the ground when below it), rotation.</summary>
     public List<(GameObject prefab, Vector3 position, Quaternion rotation)> m_zoneContent = new List<(GameObject, Vector3, Quaternion)>();
     private readonly List<Vector2Int> m_generatedZones = new List<Vector2Int>();
 
@@ -624,17 +624,27 @@ public class ZoneSystem : MonoBehaviour
 
     private void Start()
     {
-        foreach (var zone in m_zoneContent.GroupBy(c => GetZone(c.position)).ToList())
+        for (int z = -m_activeArea; z <= m_activeArea; z++)
         {
-            SpawnZone(zone.Key, zone.ToList());
+            for (int x = -m_activeArea; x <= m_activeArea; x++)
+            {
+                SpawnZone(new Vector2Int(x, z));
+            }
         }
     }
 
     public Vector2Int GetZone(Vector3 point) => new Vector2Int(Mathf.FloorToInt((point.x + m_zoneSize / 2) / m_zoneSize), Mathf.FloorToInt((point.z + m_zoneSize / 2) / m_zoneSize));
+    public Vector3 GetZonePos(Vector2Int zone) => new Vector3(zone.x * m_zoneSize, 0, zone.y * m_zoneSize);
 
-    private void SpawnZone(Vector2Int zone, List<(GameObject prefab, Vector3 position, Quaternion rotation)> content)
+    private void SpawnZone(Vector2Int zone)
     {
-        foreach (var c in content) Instantiate(c.prefab, c.position, c.rotation);
+        Instantiate(m_zonePrefab, GetZonePos(zone), Quaternion.identity);
+        foreach (var c in m_zoneContent.Where(c => GetZone(c.position) == zone))
+        {
+            Vector3 pos = c.position;
+            if (Heightmap.GetHeight(pos, out float ground) && pos.y < ground) pos.y = ground;
+            Instantiate(c.prefab, pos, c.rotation);
+        }
         m_generatedZones.Add(zone);
     }
 
