@@ -52,6 +52,11 @@ namespace UnityEngine
         public static void Destroy(Object obj, float t = 0f)
         {
             if (IsNull(obj)) return;
+            if ((obj as GameObject ?? (obj as Component)?.gameObject)?.asset == true)
+            {
+                Debug.LogError("Destroying assets is not permitted to avoid data loss.");
+                return;
+            }
             float at = Time.time + t;
             obj.destroyAt = obj.destroyAt < 0 ? at : Math.Min(obj.destroyAt, at);
             Frame.pendingDestroy.Add(obj);
@@ -64,7 +69,9 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object obj) { }
 
-        internal virtual void DestroyObjectNow()
+        internal virtual void DestroyObjectNow() => MarkDestroyed();
+
+        internal void MarkDestroyed()
         {
             destroyed = true;
             live.Remove(this);
@@ -107,6 +114,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         internal bool asset;
+        private bool destroying;
         private bool active = true;
         public int layer;
         public string tag = "Untagged";
@@ -230,16 +238,18 @@ namespace UnityEngine
 
         internal override void DestroyObjectNow()
         {
-            if (destroyed) return;
+            if (destroyed || destroying) return;
+            destroying = true;
             foreach (Transform child in transform.children.ToList()) child.gameObject.DestroyObjectNow();
             foreach (Component c in components.ToList())
             {
                 if (c is Behaviour b) b.NotifyDisabled();
             }
-            foreach (Component c in components.ToList()) c.DestroyObjectNow();
-            Transform p = components.Count > 0 ? transform.parent : null;
-            p?.children.Remove(transform);
-            base.DestroyObjectNow();
+            Transform t = transform;
+            foreach (Component c in components.ToList().Where(c => !(c is Transform))) c.DestroyObjectNow();
+            t.parent?.children.Remove(t);
+            t.MarkDestroyed();
+            MarkDestroyed();
         }
 
         /// <summary>Copies the tree with every component's serialized fields, asleep.</summary>

@@ -331,8 +331,8 @@ public class ZNet : MonoBehaviour
         });
     }
 
-    /// <summary>Runs the action with this side as ZNet.instance.</summary>
-    internal static void RunAs(ZNet side, Action action)
+    /// <summary>Runs the action with this side as ZNet.instance, as code on that side sees it.</summary>
+    public static void RunAs(ZNet side, Action action)
     {
         ZNet before = m_instance;
         m_instance = side;

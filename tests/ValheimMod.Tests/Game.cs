@@ -1,0 +1,32 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+namespace ValheimMod.Tests
+{
+    /// <summary>Small moves of the player's and the game's, shared by the tests.</summary>
+    public static class Game
+    {
+        /// <summary>Runs a console line and returns what the console showed for it.</summary>
+        public static List<string> Run(string line)
+        {
+            List<string> buffer = global::Console.instance.m_chatBuffer;
+            int before = buffer.Count;
+            global::Console.instance.TryRunCommand(line);
+            return buffer.Skip(before).ToList();
+        }
+
+        public static GameObject Spawn(string prefab, Vector3 position)
+        {
+            return Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), position, Quaternion.identity);
+        }
+
+        public static Vector3 Ground(float x, float z)
+        {
+            Heightmap.GetHeight(new Vector3(x, 0, z), out float y);
+            return new Vector3(x, y, z);
+        }
+
+        public static void Seconds(float seconds) => Frame.Run(seconds);
+    }
+}
