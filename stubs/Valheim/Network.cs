@@ -235,7 +235,7 @@ public class ZRpc
     public void Close() => connected = false;
 
     /// <summary>Calls the handlers for what arrived; the owning ZNet does this in its update.</summary>
-    internal void Receive()
+    public void Receive()
     {
         while (incoming.Count > 0 && connected)
         {
@@ -341,36 +341,34 @@ public class ZNet : MonoBehaviour
     }
 
     /// <summary>
-    /// Connects a new client to this server through two in-process ends and starts the
-    /// handshake; both sides' updates carry it on. Returns the client's ZNet.
+    /// Connects a new client to this server through two in-process ends; both sides' updates
+    /// carry the handshake on. Returns the client's ZNet.
     /// </summary>
     public ZNet ConnectClient()
     {
-        ZNet client = null;
-        bool wasServer = m_startAsServer;
-        ZNet before = m_instance;
-        m_startAsServer = false;
-        try { client = new GameObject("ZNet (client)").AddComponent<ZNet>(); }
-        finally { m_startAsServer = wasServer; m_instance = before; }
+        ZNet client = CreateClient();
         (ZRpc serverEnd, ZRpc clientEnd) = ZRpc.CreatePair();
-        AcceptPeer(serverEnd);
-        RunAs(client, () => client.OnNewConnection(client.AddPeer(clientEnd, true)));
+        Connect(serverEnd);
+        client.Connect(clientEnd);
         return client;
     }
 
-    /// <summary>A new connection reaches this side on the given end.</summary>
-    public ZNetPeer AcceptPeer(ZRpc end)
+    /// <summary>A client's ZNet, in this process beside the world's, not yet connected.</summary>
+    public static ZNet CreateClient()
     {
-        ZNetPeer peer = AddPeer(end, false);
-        RunAs(this, () => OnNewConnection(peer));
-        return peer;
+        ZNet before = m_instance;
+        m_startAsServer = false;
+        try { return new GameObject("ZNet (client)").AddComponent<ZNet>(); }
+        finally { m_startAsServer = true; m_instance = before; }
     }
 
-    private ZNetPeer AddPeer(ZRpc end, bool isServer)
+    /// <summary>A connection reaches this side on the given end: a client on a server, the server on a client.</summary>
+    public ZNetPeer Connect(ZRpc end)
     {
         end.owner = this;
-        var peer = new ZNetPeer(end, isServer);
+        var peer = new ZNetPeer(end, !m_isServer);
         m_peers.Add(peer);
+        RunAs(this, () => OnNewConnection(peer));
         return peer;
     }
 

@@ -1,0 +1,141 @@
+using System.Collections.Generic;
+using System.IO;
+using ValheimMod.Setup;
+using UnityEngine;
+using Xunit;
+
+namespace ValheimMod.Tests
+{
+    [Collection("Game")]
+    public class ConnectionTest
+    {
+        private static string ServerFile => ConfigLoader.ConfigPath + ConfigLoader.ServerConfigName;
+        private readonly ZNet server = ZNet.instance;
+
+        public ConnectionTest(GameFixture game)
+        {
+        }
+
+        private static void SetServerValue(string value)
+        {
+            File.WriteAllText(ServerFile, AssetLoader.ReadEmbeddedResource(ConfigLoader.ServerConfigName) + "\nrunestoneCenterHeight=" + value + "\n");
+        }
+
+        private void Cleanup(ZNet client)
+        {
+            if (client) Object.Destroy(client.gameObject);
+            foreach (ZNetPeer peer in server.GetPeers()) server.Disconnect(peer);
+            File.Delete(ServerFile);
+            ConfigLoader.UpgradeConfigFiles();
+            ConfigLoader.cacheConfig();
+            Frame.Step();
+        }
+
+        /// <summary>The other end of a connection, played by the test: it records what arrives.</summary>
+        private static (ZRpc, ZRpc, List<string>) FakePeer()
+        {
+            (ZRpc ours, ZRpc theirs) = ZRpc.CreatePair();
+            var received = new List<string>();
+            theirs.Register<int>("Error", (rpc, status) => received.Add("Error " + (ZNet.ConnectionStatus)status));
+            theirs.Register("Disconnect", rpc => received.Add("Disconnect"));
+            theirs.Register("ClientHandshake", rpc => received.Add("ClientHandshake"));
+            theirs.Register<ZPackage>("oblatix.RuneMagicVersionCheck", (rpc, pkg) => received.Add("Version " + pkg.ReadString()));
+            return (ours, theirs, received);
+        }
+
+        private static ZPackage Version(string version)
+        {
+            var pkg = new ZPackage();
+            pkg.Write(version);
+            return pkg;
+        }
+
+        [Fact]
+        public void MatchingVersionsConnectAndTheClientTakesTheServersSettings()
+        {
+            ZNet client = null;
+            try
+            {
+                SetServerValue("4.5");
+                client = server.ConnectClient();
+                Frame.Run(0.2f);
+                Assert.Equal(ZNet.ConnectionStatus.Connected, client.GetConnectionStatus());
+                Assert.Single(server.GetPeers());
+
+                // The client's own server file says otherwise; the layer it received wins.
+                SetServerValue("1");
+                ZNet.RunAs(client, ConfigLoader.cacheConfig);
+                Assert.Equal(4.5f, ConfigLoader.getFloat("runestoneCenterHeight"));
+            }
+            finally
+            {
+                Cleanup(client);
+            }
+        }
+
+        [Fact]
+        public void RefreshServerConfigOnAClientMakesTheServerSendItsFileAgain()
+        {
+            ZNet client = null;
+            try
+            {
+                client = server.ConnectClient();
+                Frame.Run(0.2f);
+                SetServerValue("6.5");
+                ZNet.RunAs(client, () => global::Console.instance.TryRunCommand("refreshServerConfig"));
+                Frame.Run(0.2f);
+
+                SetServerValue("1");
+                ZNet.RunAs(client, ConfigLoader.cacheConfig);
+                Assert.Equal(6.5f, ConfigLoader.getFloat("runestoneCenterHeight"));
+            }
+            finally
+            {
+                Cleanup(client);
+            }
+        }
+
+        [Fact]
+        public void AServerAnswersAnotherVersionOrNoneWithAVersionError()
+        {
+            var (ours, theirs, received) = FakePeer();
+            server.Connect(ours);
+            Frame.Step();
+            theirs.Receive();
+            Assert.Contains("Version 1.1", received);
+
+            theirs.Invoke("oblatix.RuneMagicVersionCheck", Version("1.0"));
+            Frame.Step();
+            theirs.Receive();
+            Assert.Contains("Error ErrorVersion", received);
+
+            var (ours2, theirs2, received2) = FakePeer();
+            server.Connect(ours2);
+            var info = new ZPackage();
+            info.Write(7L);
+            info.Write(GameVersion.Current.ToString());
+            info.Write("vanilla player");
+            theirs2.Invoke("PeerInfo", info);
+            Frame.Step();
+            theirs2.Receive();
+            Assert.Contains("Error ErrorVersion", received2);
+            Assert.Contains("Disconnect", received2);
+            Cleanup(null);
+        }
+
+        [Fact]
+        public void AClientLogsOutFromAServerOfAnotherVersionWithTheModsMessage()
+        {
+            ZNet client = ZNet.CreateClient();
+            var (ours, theirs, received) = FakePeer();
+            client.Connect(ours);
+            theirs.Invoke("oblatix.RuneMagicVersionCheck", Version("2.0"));
+            Frame.Step();
+
+            Assert.False(client);
+            Assert.Equal("Invalid version for mod RuneMagic: local version 1.1, server version 2.0", FejdStartup.instance.m_connectionFailedError.text);
+            Assert.Same(server, ZNet.instance);
+            Assert.False(global::Game.instance.IsShuttingDown());
+        }
+    }
+}
