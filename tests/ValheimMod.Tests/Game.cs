@@ -28,5 +28,33 @@ namespace ValheimMod.Tests
         }
 
         public static void Seconds(float seconds) => Frame.Run(seconds);
+
+        /// <summary>A Rune Focus in the local player's inventory, with that much energy.</summary>
+        public static ItemDrop.ItemData GiveFocus(float energy, int quality = 1)
+        {
+            ItemDrop.ItemData focus = Player.m_localPlayer.GetInventory().AddItem("RuneFocus", 1, quality, 0, 0, "");
+            focus.m_durability = energy;
+            return focus;
+        }
+
+        /// <summary>Empties the local player's hands and inventory.</summary>
+        public static void ClearInventory()
+        {
+            Player player = Player.m_localPlayer;
+            foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems().ToList())
+            {
+                player.UnequipItem(item);
+                player.GetInventory().RemoveItem(item);
+            }
+        }
+
+        /// <summary>Picks the piece of that prefab name in the build menu of the held tool.</summary>
+        public static void Select(string prefab)
+        {
+            Player player = Player.m_localPlayer;
+            int index = player.GetBuildPieces().GetAvailablePieces().FindIndex(p => p.name == prefab);
+            player.SetSelectedPiece(index);
+            Frame.Step();
+        }
     }
 }
