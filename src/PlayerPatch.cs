@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Generic;
 using HarmonyLib;
+using UnityEngine;
 
 namespace ValheimMod
 {
     /// <summary>
-    /// The Rune Focus's energy (its durability), and flags that tell the mod's components whether
-    /// the player is placing a piece or building the placement ghost.
+    /// The Rune Focus's energy (its durability), flags that tell the mod's components whether the
+    /// player is placing a piece or building the placement ghost, and the joins between the
+    /// player's placement and the runes.
     /// </summary>
     public static class PlayerPatch
     {
@@ -71,17 +74,99 @@ namespace ValheimMod
             }
         }
 
+        /// <summary>
+        /// A rune placed with the Rune Focus costs its energy: without enough, it is not placed.
+        /// </summary>
         [HarmonyPatch(typeof(Player), "PlacePiece")]
         private static class PlacePiece_Patch
         {
-            static void Prefix()
+            static bool Prefix(Player __instance, Piece piece)
             {
+                if (isRunePlacement(__instance, piece) && getAvailableEnergy(__instance) < RunemagicPieceConfig.getEnergyCost(piece))
+                {
+                    __instance.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
+                    return false;
+                }
                 PlayerPlacing = true;
+                return true;
+            }
+
+            static void Postfix(Player __instance, Piece piece, bool __result)
+            {
+                if (__result && isRunePlacement(__instance, piece))
+                {
+                    ExpendEnergy(__instance, RunemagicPieceConfig.getEnergyCost(piece));
+                }
             }
 
             static void Finalizer()
             {
                 PlayerPlacing = false;
+            }
+        }
+
+        private static bool isRunePlacement(Player player, Piece piece)
+        {
+            return ValheimMod.isRuneFocus(getPlayerRightItem(player)) && ValheimMod.isPiecePlaceableByRuneFocus(piece);
+        }
+
+        /// <summary>
+        /// While the Rune Focus is held, every PlacementGhostBehavior on the ghost decides whether
+        /// it may be placed where the player looks; a refusal marks the ghost red.
+        /// </summary>
+        [HarmonyPatch(typeof(Player), "UpdatePlacementGhost")]
+        private static class UpdatePlacementGhost_Patch
+        {
+            static void Postfix(Player __instance, GameObject ___m_placementGhost)
+            {
+                if (___m_placementGhost == null || !ValheimMod.isRuneFocus(getPlayerRightItem(__instance)))
+                {
+                    return;
+                }
+                PlayerRaycast ray = new PlayerRaycast(__instance);
+                if (!ray.hit)
+                {
+                    return;
+                }
+                foreach (PlacementGhostBehavior behavior in ___m_placementGhost.GetComponentsInChildren<PlacementGhostBehavior>())
+                {
+                    if (!behavior.AdjustPlacementGhost(__instance, ___m_placementGhost, ray))
+                    {
+                        ___m_placementGhost.GetComponent<Piece>().SetInvalidPlacementHeightlight(true);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// The Rune Focus's build menu offers only the runes the player has discovered and that are
+        /// enabled.
+        /// </summary>
+        [HarmonyPatch(typeof(PieceTable), "UpdateAvailable")]
+        private static class UpdateAvailable_Patch
+        {
+            static void Postfix(Player player, List<Piece> ___m_availablePieces)
+            {
+                ___m_availablePieces.RemoveAll(piece => ValheimMod.isPiecePlaceableByRuneFocus(piece) && !UnlockManager.isUnlocked(player, piece));
+            }
+        }
+
+        /// <summary>
+        /// The first time the local player takes a Rune Focus in hand, the raven explains it.
+        /// </summary>
+        [HarmonyPatch(typeof(Humanoid), "EquipItem")]
+        private static class EquipItem_Patch
+        {
+            static void Postfix(Humanoid __instance, ItemDrop.ItemData item, bool __result)
+            {
+                if (__result && ValheimMod.isRuneFocus(item) && __instance == Player.m_localPlayer)
+                {
+                    if (!Tutorial.instance.m_texts.Contains(ValheimMod.RuneFocusTutorial))
+                    {
+                        Tutorial.instance.m_texts.Add(ValheimMod.RuneFocusTutorial);
+                    }
+                    Player.m_localPlayer.ShowTutorial(ValheimMod.RuneFocusTutorial.m_name);
+                }
             }
         }
 

@@ -89,6 +89,7 @@ public class Terminal : MonoBehaviour
             args.Context.m_cheat = !args.Context.m_cheat;
             args.Context.AddString("Dev commands: " + args.Context.m_cheat);
         });
+        PlayerInput.Register();
     }
 
     public bool IsCheatsEnabled() => m_cheat;
@@ -171,11 +172,18 @@ public class MessageHud : MonoBehaviour
         m_messageCenterText ??= new GameObject("messageCenter").AddComponent<TextMeshProUGUI>();
     }
 
+    /// <summary>A message stays up this long; the same message again while it is up is not shown twice.</summary>
+    private const float MessageTime = 4;
+    private readonly Dictionary<MessageType, float> m_shownAt = new Dictionary<MessageType, float>();
+
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
     {
         text = Localization.instance.Localize(text);
         if (amount > 1) text += " x" + amount;
-        (type == MessageType.TopLeft ? m_messageText : m_messageCenterText).text = text;
+        TMP_Text line = type == MessageType.TopLeft ? m_messageText : m_messageCenterText;
+        if (line.text == text && m_shownAt.TryGetValue(type, out float at) && Time.time - at < MessageTime) return;
+        line.text = text;
+        m_shownAt[type] = Time.time;
         m_shown.Add(type + ": " + text);
     }
 

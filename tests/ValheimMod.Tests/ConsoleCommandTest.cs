@@ -14,7 +14,6 @@ namespace ValheimMod.Tests
         public ConsoleCommandTest(GameFixture game)
         {
             this.game = game;
-            Traverse.Create(global::Console.instance).Field("m_cheat").SetValue(true);
         }
 
         private HashSet<string> Known => Traverse.Create(game.Player).Field("m_knownMaterial").GetValue<HashSet<string>>();
@@ -26,6 +25,7 @@ namespace ValheimMod.Tests
             Assert.Equal(new[] { "Usage: forgetRune [rune name]" }, Game.Run("forgetRune"));
             Assert.Equal(new[] { "Error: Rune name is invalid or the rune is currently disabled" }, Game.Run("discoverRune nothing"));
 
+            Traverse.Create(game.Player).Field("m_shownTutorials").GetValue<HashSet<string>>().Remove("runeDiscoveredTutorial");
             Game.Run("discoverRune calmwaters");
             Assert.Contains("runemagic_CalmWatersRune", Known);
             Assert.Equal("Biome: You discovered the Rune of Calm Waters", MessageHud.instance.m_shown.Last());

@@ -29,6 +29,16 @@ namespace ValheimMod.Tests
 
         public static void Seconds(float seconds) => Frame.Run(seconds);
 
+        /// <summary>Puts the local player on the ground at (x, z), looking at the point.</summary>
+        public static void StandAndLook(float x, float z, Vector3 lookAt)
+        {
+            Player player = Player.m_localPlayer;
+            player.transform.position = Ground(x, z);
+            player.SetLookDir(lookAt - player.GetEyePoint());
+            GameCamera.instance.Follow();
+            Frame.Step();
+        }
+
         /// <summary>A Rune Focus in the local player's inventory, with that much energy.</summary>
         public static ItemDrop.ItemData GiveFocus(float energy, int quality = 1)
         {

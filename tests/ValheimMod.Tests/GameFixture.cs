@@ -23,6 +23,7 @@ namespace ValheimMod.Tests
             Chainloader.Initialize(GameFolder);
             Plugins = Chainloader.LoadPlugins(typeof(global::ValheimMod.ValheimMod).Assembly);
             Player = GameWorld.Boot();
+            global::Console.instance.TryRunCommand("devcommands");
         }
     }
 

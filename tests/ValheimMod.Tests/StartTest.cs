@@ -22,9 +22,12 @@ namespace ValheimMod.Tests
             Assert.IsType<global::ValheimMod.ValheimMod>(Assert.Single(game.Plugins));
 
             // Every patch class of the mod found its target in the game.
-            var patched = Harmony.GetAllPatchedMethods().Where(m => Harmony.GetPatchInfo(m).Owners.Contains(global::ValheimMod.ValheimMod.GUID)).ToList();
+            var applied = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
+                .SelectMany(info => info.Prefixes.Concat(info.Postfixes).Concat(info.Finalizers))
+                .Where(patch => patch.owner == global::ValheimMod.ValheimMod.GUID).Select(patch => patch.PatchMethod.DeclaringType).ToHashSet();
             var patchClasses = typeof(global::ValheimMod.ValheimMod).Assembly.GetTypes().Where(t => t.GetCustomAttributes<HarmonyPatch>().Any()).ToList();
-            Assert.Equal(patchClasses.Count, patched.Count);
+            Assert.Equal(53, patchClasses.Count);
+            Assert.All(patchClasses, c => Assert.Contains(c, applied));
 
             Assert.Same(game.Player, Player.m_localPlayer);
             Assert.True(File.Exists(Path.Combine(GameFixture.GameFolder, "BepInEx", "config", "runemagic_player_config.cfg")));
