@@ -34,7 +34,7 @@ namespace ValheimMod
     /// Names appear both bare and with "(Clone)", because Unity appends that suffix to instantiated
     /// objects, so lookups must match prefabs and placed instances alike.
     /// </summary>
-    public static readonly HashSet<string> resizableTerrainModifierNames = new HashSet<string>{"runemagic_raise", "runemagic_lower", "runemagic_flatten", "runemagic_reset", "runemagic_raise(Clone)", "runemagic_lower(Clone)", "runemagic_flatten(Clone)", "runemagic_LevelTerrain", "runemagic_LevelTerrain(Clone)", "runemagic_LowerTerrain", "runemagic_LowerTerrain(Clone)", "runemagic_LowerTerrainAnimated", "runemagic_LowerTerrainAnimated(Clone)", "runemagic_RaiseTerrain", "runemagic_RaiseTerrain(Clone)", "runemagic_RestoreTerrain", "runemagic_RestoreTerrain(Clone)"};
+    public static readonly HashSet<string> resizableTerrainModifierNames = new HashSet<string>{"runemagic_raise", "runemagic_lower", "runemagic_flatten", "runemagic_reset", "runemagic_raise(Clone)", "runemagic_lower(Clone)", "runemagic_flatten(Clone)", "runemagic_reset(Clone)", "runemagic_LevelTerrain", "runemagic_LevelTerrain(Clone)", "runemagic_LowerTerrain", "runemagic_LowerTerrain(Clone)", "runemagic_LowerTerrainAnimated", "runemagic_LowerTerrainAnimated(Clone)", "runemagic_RaiseTerrain", "runemagic_RaiseTerrain(Clone)", "runemagic_RestoreTerrain", "runemagic_RestoreTerrain(Clone)"};
 
     /// <summary>
     /// Each entry pairs an existing game prefab name with the localization token used as the
