@@ -13,27 +13,35 @@ namespace ValheimMod.Monobehaviours
         private const float SurfaceThickness = 0.1f;
 
         /// <summary>
-        /// Gives every water volume a surface collider, once; the prefabs get one too, so water that
-        /// zones spawn later has it.
+        /// Gives every water volume a manager, the prefabs too, so that water which zones spawn
+        /// later has one; each manager lays its collider on its volume's surface when it wakes.
         /// </summary>
         public static void addToWaterVolumes()
         {
             foreach (WaterVolume volume in Resources.FindObjectsOfTypeAll<WaterVolume>())
             {
-                if (volume.GetComponentInChildren<WaterSurfaceManager>() != null || volume.m_collider == null)
+                if (volume.GetComponent<WaterSurfaceManager>() == null)
                 {
-                    continue;
+                    volume.gameObject.AddComponent<WaterSurfaceManager>();
                 }
-
-                Bounds bounds = volume.m_collider.bounds;
-                GameObject surface = new GameObject("RuneMagicWaterSurface");
-                surface.layer = LayerMask.NameToLayer("piece_nonsolid");
-                surface.transform.position = new Vector3(bounds.center.x, volume.GetWaterSurface(bounds.center, 0f), bounds.center.z);
-                surface.transform.SetParent(volume.transform, true);
-                BoxCollider collider = surface.AddComponent<BoxCollider>();
-                collider.size = new Vector3(bounds.size.x, SurfaceThickness, bounds.size.z);
-                surface.AddComponent<WaterSurfaceManager>();
             }
+        }
+
+        void Awake()
+        {
+            WaterVolume volume = GetComponent<WaterVolume>();
+            if (volume.m_collider == null)
+            {
+                return;
+            }
+
+            Bounds bounds = volume.m_collider.bounds;
+            GameObject surface = new GameObject("RuneMagicWaterSurface");
+            surface.layer = LayerMask.NameToLayer("piece_nonsolid");
+            surface.transform.position = new Vector3(bounds.center.x, volume.GetWaterSurface(bounds.center, 0f), bounds.center.z);
+            surface.transform.SetParent(transform, true);
+            BoxCollider collider = surface.AddComponent<BoxCollider>();
+            collider.size = new Vector3(bounds.size.x, SurfaceThickness, bounds.size.z);
         }
 
         [HarmonyPatch(typeof(WaterVolume), nameof(WaterVolume.GetWaterSurface))]
