@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
+using ValheimMod.ScriptableObjects;
 
 namespace ValheimMod
 {
@@ -82,6 +83,11 @@ namespace ValheimMod
         {
             static bool Prefix(Player __instance, Piece piece)
             {
+                // A passive rune acts while selected, and is never placed.
+                if (RunemagicPieceConfig.isPassiveEffect(piece))
+                {
+                    return false;
+                }
                 if (isRunePlacement(__instance, piece) && getAvailableEnergy(__instance) < RunemagicPieceConfig.getEnergyCost(piece))
                 {
                     __instance.Message(MessageHud.MessageType.Center, "$msg_missingrequirement");
@@ -148,6 +154,38 @@ namespace ValheimMod
             static void Postfix(Player player, List<Piece> ___m_availablePieces)
             {
                 ___m_availablePieces.RemoveAll(piece => ValheimMod.isPiecePlaceableByRuneFocus(piece) && !UnlockManager.isUnlocked(player, piece));
+            }
+        }
+
+        /// <summary>
+        /// A passive rune's effect (SE_Alertness for runemagic_passive_Alertness) is on the local
+        /// player while the Rune Focus is held with that rune selected, and off otherwise; the
+        /// shared grace period advances every frame.
+        /// </summary>
+        [HarmonyPatch(typeof(Player), "Update")]
+        private static class Update_Patch
+        {
+            static void Postfix(Player __instance)
+            {
+                if (__instance != Player.m_localPlayer)
+                {
+                    return;
+                }
+                GracePeriodManager.update(Time.deltaTime);
+                Piece selected = ValheimMod.isRuneFocus(getPlayerRightItem(__instance)) ? __instance.GetSelectedPiece() : null;
+                foreach (StatusEffect effect in CustomContentSetupHandler.RegisteredStatusEffects)
+                {
+                    int hash = effect.name.GetStableHashCode();
+                    bool active = selected != null && RunemagicPieceConfig.isPassiveEffect(selected) && selected.name.EndsWith(effect.name.Substring("SE".Length));
+                    if (active && !__instance.GetSEMan().HaveStatusEffect(hash))
+                    {
+                        __instance.GetSEMan().AddStatusEffect(hash);
+                    }
+                    else if (!active && __instance.GetSEMan().HaveStatusEffect(hash))
+                    {
+                        __instance.GetSEMan().RemoveStatusEffect(hash);
+                    }
+                }
             }
         }
 

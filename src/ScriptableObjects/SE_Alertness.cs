@@ -328,7 +328,7 @@ namespace ValheimMod.ScriptableObjects
 
             MaterialPropertyBlock block = new MaterialPropertyBlock();
             block.SetColor("_EmissionColor", ColorUtils.applyIntensity(indicatorColor, indicatorBrightness));
-            indicators[npc].GetComponentInChildren<MeshRenderer>().SetPropertyBlock(block);
+            indicators[npc].GetComponentInChildren<MeshRenderer>(true).SetPropertyBlock(block);
         }
 
         private void endEffect()

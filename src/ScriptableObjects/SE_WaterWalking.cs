@@ -48,9 +48,8 @@ namespace ValheimMod.ScriptableObjects
             {
                 for (int dz = -1; dz <= 1; ++dz)
                 {
-                    // Scans a 3x3 block of cells, shifted one cell along +x from the player's
-                    // cell.
-                    var cell = thisCell + new Vector2Int(dx + 1, dz) * cellSize;
+                    // Scans the 3x3 block of cells around the player's cell.
+                    var cell = thisCell + new Vector2Int(dx, dz) * cellSize;
 
                     float freezeRadius = ConfigLoader.getFloat("pathOfIceFreezeRadius");
                     for(int i = 0; i < icebergCenters.Count; ++i) {

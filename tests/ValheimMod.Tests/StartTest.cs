@@ -26,7 +26,7 @@ namespace ValheimMod.Tests
                 .SelectMany(info => info.Prefixes.Concat(info.Postfixes).Concat(info.Finalizers))
                 .Where(patch => patch.owner == global::ValheimMod.ValheimMod.GUID).Select(patch => patch.PatchMethod.DeclaringType).ToHashSet();
             var patchClasses = typeof(global::ValheimMod.ValheimMod).Assembly.GetTypes().Where(t => t.GetCustomAttributes<HarmonyPatch>().Any()).ToList();
-            Assert.Equal(53, patchClasses.Count);
+            Assert.Equal(54, patchClasses.Count);
             Assert.All(patchClasses, c => Assert.Contains(c, applied));
 
             Assert.Same(game.Player, Player.m_localPlayer);
