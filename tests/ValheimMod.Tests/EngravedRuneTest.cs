@@ -78,9 +78,9 @@ namespace ValheimMod.Tests
             Assert.Equal(30f, hit.point.y, 1);
 
             Vector3 shore = Game.Ground(60, -20), sea = new Vector3(70, 30, 17.3f), open = new Vector3(70, 30, 41.3f);
-            Frame.Step(0.37f);
-            float waveAtSea = Floating.GetLiquidLevel(sea), waveInOpen = Floating.GetLiquidLevel(open);
-            Assert.NotEqual(30f, waveAtSea, 2);
+            for (int i = 0; i < 100 && Mathf.Abs(Floating.GetLiquidLevel(sea) - 30) < 0.1f; i++) Frame.Step();
+            Assert.NotEqual(30f, Floating.GetLiquidLevel(sea), 1);
+            float waveInOpen = Floating.GetLiquidLevel(open);
             Assert.True(Floating.GetLiquidLevel(shore) > shore.y);
 
             GameObject dry = Game.Spawn("runemagic_DryLandRune", shore);

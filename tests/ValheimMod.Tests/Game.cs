@@ -47,6 +47,24 @@ namespace ValheimMod.Tests
             return focus;
         }
 
+        /// <summary>Discovers the runes, and puts a Rune Focus with that much energy in hand.</summary>
+        public static ItemDrop.ItemData HoldFocus(float energy, params string[] runes)
+        {
+            foreach (string rune in runes) Run("discoverRune " + rune);
+            ItemDrop.ItemData focus = GiveFocus(energy);
+            Player.m_localPlayer.EquipItem(focus);
+            return focus;
+        }
+
+        /// <summary>Empties the player's hands, forgets the runes and goes back to the origin.</summary>
+        public static void Reset(params string[] runes)
+        {
+            ClearInventory();
+            foreach (string rune in runes) Run("forgetRune " + rune);
+            Player.m_localPlayer.transform.position = Ground(0, 0);
+            Frame.Step();
+        }
+
         /// <summary>Empties the local player's hands and inventory.</summary>
         public static void ClearInventory()
         {

@@ -19,9 +19,7 @@ namespace ValheimMod.Tests
 
         private ItemDrop.ItemData Select(string rune, string shortName, float energy = 100)
         {
-            Game.Run("discoverRune " + shortName);
-            ItemDrop.ItemData focus = Game.GiveFocus(energy);
-            game.Player.EquipItem(focus);
+            ItemDrop.ItemData focus = Game.HoldFocus(energy, shortName);
             Game.Select(rune);
             return focus;
         }
@@ -30,9 +28,7 @@ namespace ValheimMod.Tests
 
         private void Cleanup(string shortName)
         {
-            Game.ClearInventory();
-            Game.Run("forgetRune " + shortName);
-            game.Player.transform.position = Game.Ground(0, 0);
+            Game.Reset(shortName);
             Game.Seconds(3);
             Assert.Empty(game.Player.GetSEMan().GetStatusEffects());
         }

@@ -29,27 +29,16 @@ namespace ValheimMod.Tests
 
         private void LookAtGround(float x, float z) => Game.StandAndLook(x, z + 3, Game.Ground(x, z));
 
-        private ItemDrop.ItemData HoldFocus(float energy, params string[] runes)
-        {
-            foreach (string rune in runes) Game.Run("discoverRune " + rune);
-            ItemDrop.ItemData focus = Game.GiveFocus(energy);
-            game.Player.EquipItem(focus);
-            return focus;
-        }
-
         private void Cleanup(params string[] runes)
         {
-            Game.ClearInventory();
-            foreach (string rune in runes) Game.Run("forgetRune " + rune);
             foreach (RuneProjector rune in Object.FindObjectsOfType<RuneProjector>()) ZNetScene.instance.Destroy(rune.gameObject);
-            game.Player.transform.position = Game.Ground(0, 0);
-            Frame.Step();
+            Game.Reset(runes);
         }
 
         [Fact]
         public void TheRunesSurfaceRulesAndSpacingDecideWhetherTheGhostIsValid()
         {
-            HoldFocus(100, "canopy", "restoreterrain");
+            Game.HoldFocus(100, "canopy", "restoreterrain");
             try
             {
                 Game.Select("runemagic_CanopyRune");
@@ -83,7 +72,7 @@ namespace ValheimMod.Tests
         [Fact]
         public void PlacingARuneCostsItsEnergyAndRemovingItGivesItBack()
         {
-            ItemDrop.ItemData focus = HoldFocus(30, "canopy");
+            ItemDrop.ItemData focus = Game.HoldFocus(30, "canopy");
             try
             {
                 Game.Select("runemagic_CanopyRune");
@@ -112,7 +101,7 @@ namespace ValheimMod.Tests
         [Fact]
         public void TheFocusOffersOnlyDiscoveredAndEnabledRunesAndADisabledOneRemovesItself()
         {
-            HoldFocus(100);
+            Game.HoldFocus(100);
             string serverFile = ConfigLoader.ConfigPath + ConfigLoader.ServerConfigName;
             List<string> Offered() => game.Player.GetBuildPieces().GetAvailablePieces().Select(p => p.name).ToList();
             try
@@ -145,7 +134,7 @@ namespace ValheimMod.Tests
             int shown = Tutorial.instance.m_shown.Count;
             try
             {
-                ItemDrop.ItemData focus = HoldFocus(10);
+                ItemDrop.ItemData focus = Game.HoldFocus(10);
                 Assert.Equal("The Rune Focus: Use your Rune Focus on a runestone to draw its energy. Then choose a rune you know and engrave it.", Tutorial.instance.m_shown.Last());
                 game.Player.UnequipItem(focus);
                 game.Player.EquipItem(focus);

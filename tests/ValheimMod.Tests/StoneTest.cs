@@ -16,29 +16,13 @@ namespace ValheimMod.Tests
             Game.ClearInventory();
         }
 
-        private ItemDrop.ItemData HoldFocus(float energy, params string[] runes)
-        {
-            foreach (string rune in runes) Game.Run("discoverRune " + rune);
-            ItemDrop.ItemData focus = Game.GiveFocus(energy);
-            game.Player.EquipItem(focus);
-            return focus;
-        }
-
-        private void Cleanup(params string[] runes)
-        {
-            Game.ClearInventory();
-            foreach (string rune in runes) Game.Run("forgetRune " + rune);
-            game.Player.transform.position = Game.Ground(0, 0);
-            Frame.Step();
-        }
-
         [Fact]
         public void AShatteringRuneOnABoulderBreaksTheBouldersInItsRadiusAfterItsDelay()
         {
             GameObject near = Game.Spawn("Rock_3", Game.Ground(50, -10));
             GameObject neighbour = Game.Spawn("Rock_3", Game.Ground(53, -10));
             GameObject far = Game.Spawn("Rock_3", Game.Ground(50, -25));
-            HoldFocus(20, "shattering");
+            Game.HoldFocus(20, "shattering");
             try
             {
                 Game.Select("runemagic_ShatteringRune");
@@ -60,7 +44,7 @@ namespace ValheimMod.Tests
             finally
             {
                 ZNetScene.instance.Destroy(far);
-                Cleanup("shattering");
+                Game.Reset("shattering");
             }
         }
 
@@ -78,7 +62,7 @@ namespace ValheimMod.Tests
             GameObject spawnedByTheWorld = Object.FindObjectsOfType<Destructible>().First(d => d.name == "Rock_3(Clone)").gameObject;
             Assert.Null(spawnedByTheWorld.GetComponent<RockAnimator>());
 
-            HoldFocus(50, "stone_boulder", "restoreterrain");
+            Game.HoldFocus(50, "stone_boulder", "restoreterrain");
             // A boulder's placement ghost has no ZDO, so its RockAnimator throws in Start and
             // Update; the game logs that and goes on, and so does this test.
             Frame.ThrowScriptErrors = false;
@@ -106,7 +90,7 @@ namespace ValheimMod.Tests
             }
             finally
             {
-                Cleanup("stone_boulder", "restoreterrain");
+                Game.Reset("stone_boulder", "restoreterrain");
                 Frame.ThrowScriptErrors = true;
             }
         }
@@ -115,7 +99,7 @@ namespace ValheimMod.Tests
         public void RunesEngravedOnAStandingStoneGoWhenTheStoneIsDestroyed()
         {
             GameObject stone = Game.Spawn("runemagic_StandingStone", Game.Ground(30, 10));
-            HoldFocus(100, "repair");
+            Game.HoldFocus(100, "repair");
             try
             {
                 Game.Select("runemagic_RepairRune");
@@ -133,7 +117,7 @@ namespace ValheimMod.Tests
             }
             finally
             {
-                Cleanup("repair");
+                Game.Reset("repair");
             }
         }
 
