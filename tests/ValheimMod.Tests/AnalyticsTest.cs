@@ -108,9 +108,7 @@ namespace ValheimMod.Tests
                 listener.Stop();
                 if (client) UnityEngine.Object.Destroy(client.gameObject);
                 Traverse.Create(global::Game.instance).Field("m_shuttingDown").SetValue(false);
-                File.Delete(PlayerFile);
-                ConfigLoader.UpgradeConfigFiles();
-                ConfigLoader.cacheConfig();
+                Game.ResetConfig();
                 Game.ClearInventory();
                 Game.Run("forgetRune alertness");
                 Frame.Step();

@@ -14,14 +14,6 @@ namespace ValheimMod.Tests
         {
         }
 
-        private static void ResetFiles()
-        {
-            File.Delete(PlayerFile);
-            File.Delete(ServerFile);
-            ConfigLoader.UpgradeConfigFiles();
-            ConfigLoader.cacheConfig();
-        }
-
         [Fact]
         public void UpgradeKeepsTheUsersValuesAndTheLayersStackInternalThenPlayerThenServer()
         {
@@ -50,7 +42,7 @@ namespace ValheimMod.Tests
             }
             finally
             {
-                ResetFiles();
+                Game.ResetConfig();
             }
         }
 
@@ -67,7 +59,7 @@ namespace ValheimMod.Tests
             }
             finally
             {
-                ResetFiles();
+                Game.ResetConfig();
             }
         }
     }

@@ -25,9 +25,7 @@ namespace ValheimMod.Tests
         {
             if (client) Object.Destroy(client.gameObject);
             foreach (ZNetPeer peer in server.GetPeers()) server.Disconnect(peer);
-            File.Delete(ServerFile);
-            ConfigLoader.UpgradeConfigFiles();
-            ConfigLoader.cacheConfig();
+            Game.ResetConfig();
             Frame.Step();
         }
 

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using UnityEngine;
+using ValheimMod.Setup;
 
 namespace ValheimMod.Tests
 {
@@ -63,6 +65,15 @@ namespace ValheimMod.Tests
             foreach (string rune in runes) Run("forgetRune " + rune);
             Player.m_localPlayer.transform.position = Ground(0, 0);
             Frame.Step();
+        }
+
+        /// <summary>Writes both config files afresh from their templates and reads them.</summary>
+        public static void ResetConfig()
+        {
+            File.Delete(ConfigLoader.ConfigPath + ConfigLoader.ClientConfigName);
+            File.Delete(ConfigLoader.ConfigPath + ConfigLoader.ServerConfigName);
+            ConfigLoader.UpgradeConfigFiles();
+            ConfigLoader.cacheConfig();
         }
 
         /// <summary>Empties the local player's hands and inventory.</summary>

@@ -120,9 +120,7 @@ namespace ValheimMod.Tests
             }
             finally
             {
-                File.Delete(serverFile);
-                ConfigLoader.UpgradeConfigFiles();
-                ConfigLoader.cacheConfig();
+                Game.ResetConfig();
                 Cleanup("repair");
             }
         }

@@ -96,9 +96,7 @@ namespace ValheimMod.Tests
             }
             finally
             {
-                System.IO.File.Delete(ConfigLoader.ConfigPath + ConfigLoader.ServerConfigName);
-                ConfigLoader.UpgradeConfigFiles();
-                ConfigLoader.cacheConfig();
+                Game.ResetConfig();
                 game.Player.transform.position = Game.Ground(0, 0);
                 Game.Seconds(1);
             }

@@ -128,9 +128,7 @@ namespace ValheimMod.Tests
             finally
             {
                 ForgetAll();
-                File.Delete(serverFile);
-                ConfigLoader.UpgradeConfigFiles();
-                ConfigLoader.cacheConfig();
+                Game.ResetConfig();
                 ZNetScene.instance.Destroy(accumulator.transform.parent.gameObject);
             }
         }
