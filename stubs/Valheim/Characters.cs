@@ -163,7 +163,6 @@ public class WearNTear : MonoBehaviour, IDestructible
         m_colliders.AddRange(GetComponentsInChildren<Collider>(true));
     }
 
-    public List<Collider> GetColliders() => m_colliders;
 
     public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", m_health) : m_health;
     public float GetHealthPercentage() => Mathf.Clamp01(GetHealth() / m_health);
@@ -444,12 +443,6 @@ public class Player : Humanoid
         if (Tutorial.instance != null && Tutorial.instance.ShowText(name)) m_shownTutorials.Add(name);
     }
 
-    public bool HaveSeenTutorial(string name) => m_shownTutorials.Contains(name);
-
-    public void AddKnownItem(ItemDrop.ItemData item)
-    {
-        if (m_knownMaterial.Add(item.m_shared.m_name)) UpdateKnownRecipesList();
-    }
 
     /// <summary>A recipe or piece is known once every resource it takes is a known material.</summary>
     private void UpdateKnownRecipesList()
@@ -672,7 +665,6 @@ public class Ship : MonoBehaviour
     }
 
     public Speed GetSpeedSetting() => m_speed;
-    public void SetSpeedSetting(Speed speed) => m_speed = speed;
 }
 
 /// <summary>Water levels: the sea everywhere, and water volumes where there are any.</summary>

@@ -98,7 +98,6 @@ public class EnvMan : MonoBehaviour
     public EnvSetup GetEnv(string name) => m_environments.FirstOrDefault(e => e.m_name == name);
     public EnvSetup GetCurrentEnvironment() => m_currentEnv;
     public void SetForceEnvironment(string env) => m_forceEnv = env;
-    public string GetForceEnvironment() => m_forceEnv;
     public static bool IsWet() => s_instance != null && s_instance.m_currentEnv != null && s_instance.m_currentEnv.m_isWet;
 
     private void Update()

@@ -56,8 +56,7 @@ public class ItemDrop : MonoBehaviour
 
         public float GetMaxDurability() => GetMaxDurability(m_quality);
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
-        public float GetDurabilityPercentage() => m_durability / GetMaxDurability();
-        public Sprite GetIcon() => m_shared.m_icons.Length > m_variant ? m_shared.m_icons[m_variant] : null;
+            public Sprite GetIcon() => m_shared.m_icons.Length > m_variant ? m_shared.m_icons[m_variant] : null;
         public float GetWeight() => m_shared.m_weight * m_stack;
         public bool IsEquipable() => m_shared.m_itemType == ItemType.Tool || m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.Torch || m_shared.m_itemType == ItemType.Shield;
     }
@@ -265,7 +264,6 @@ public class Piece : MonoBehaviour
     public EffectList m_placeEffect = new EffectList();
     public EffectList m_destroyedEffect = new EffectList();
     private long m_creator;
-    private bool m_invalidPlacementHeightlight;
 
     private void Awake()
     {
@@ -278,15 +276,10 @@ public class Piece : MonoBehaviour
     public void SetCreator(long uid) => m_creator = uid;
     public long GetCreator() => m_creator;
     public bool IsCreator() => m_creator == Game.instance?.GetPlayerProfileID();
-    public bool IsPlacedByPlayer() => m_creator != 0;
 
-    /// <summary>Marks the placement ghost red or not.</summary>
-    public void SetInvalidPlacementHeightlight(bool enabled)
-    {
-        m_invalidPlacementHeightlight = enabled;
-    }
+    /// <summary>Marks the placement ghost red or not; nothing is drawn here.</summary>
+    public void SetInvalidPlacementHeightlight(bool enabled) { }
 
-    public bool IsInvalidPlacementHeightlight() => m_invalidPlacementHeightlight;
 }
 
 public class PieceTable : MonoBehaviour
@@ -309,7 +302,6 @@ public class PieceTable : MonoBehaviour
     public Piece GetSelectedPiece() => m_selectedPiece >= 0 && m_selectedPiece < m_availablePieces.Count ? m_availablePieces[m_selectedPiece] : null;
 
     public void SetSelected(int index) => m_selectedPiece = index;
-    public int GetSelectedIndex() => m_selectedPiece;
 }
 
 public class StatusEffect : ScriptableObject

@@ -554,7 +554,6 @@ public class ZNetScene : MonoBehaviour
 
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out GameObject g) ? g : null;
-    public List<string> GetPrefabNames() => m_namedPrefabs.Values.Select(p => p.name).ToList();
 
     internal void AddInstance(ZDO zdo, ZNetView view)
     {

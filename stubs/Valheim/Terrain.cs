@@ -579,13 +579,6 @@ public class InstanceRenderer : MonoBehaviour
     private Matrix4x4[] m_instances = new Matrix4x4[0];
     private int m_instanceCount;
 
-    public void AddInstance(Vector3 pos)
-    {
-        Array.Resize(ref m_instances, m_instanceCount + 1);
-        m_instances[m_instanceCount++] = Matrix4x4.TRS(pos, Quaternion.identity, Vector3.one);
-    }
-
-    public Vector3 GetInstancePosition(int i) => new Vector3(m_instances[i][0, 3], m_instances[i][1, 3], m_instances[i][2, 3]);
 }
 
 /// <summary>Grass and small clutter; resetting an area regrows it.</summary>
@@ -593,7 +586,6 @@ public class ClutterSystem : MonoBehaviour
 {
     public static ClutterSystem instance { get; private set; }
     private GameObject m_grassRoot;
-    private readonly List<(Vector3, float)> m_resets = new List<(Vector3, float)>();
 
     private void Awake()
     {
@@ -602,8 +594,8 @@ public class ClutterSystem : MonoBehaviour
         m_grassRoot.transform.SetParent(transform, false);
     }
 
-    public void ResetGrass(Vector3 center, float radius) => m_resets.Add((center, radius));
-    public int GetResetCount() => m_resets.Count;
+    /// <summary>Grass is not grown here, so there is nothing to regrow.</summary>
+    public void ResetGrass(Vector3 center, float radius) { }
 }
 
 /// <summary>Generates the world's zones: each a heightmap with its water, and what the world spawns in it.</summary>
@@ -618,7 +610,6 @@ public class ZoneSystem : MonoBehaviour
     public int m_activeArea = 1;
     /// <summary>What the world spawns: prefab, position (its height is put on the ground when below it), rotation.</summary>
     public List<(GameObject prefab, Vector3 position, Quaternion rotation)> m_zoneContent = new List<(GameObject, Vector3, Quaternion)>();
-    private readonly List<Vector2Int> m_generatedZones = new List<Vector2Int>();
 
     private void Awake() => instance = this;
 
@@ -645,10 +636,7 @@ public class ZoneSystem : MonoBehaviour
             if (Heightmap.GetHeight(pos, out float ground) && pos.y < ground) pos.y = ground;
             Instantiate(c.prefab, pos, c.rotation);
         }
-        m_generatedZones.Add(zone);
     }
-
-    public bool IsZoneGenerated(Vector2Int zone) => m_generatedZones.Contains(zone);
 }
 
 /// <summary>A place the world generates, such as a ruin with a runestone.</summary>
