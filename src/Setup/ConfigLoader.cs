@@ -49,14 +49,15 @@ namespace ValheimMod.Setup
         }
 
         /// <summary>
-        /// Runs only on the host. The server layer is the server file alone, so keys it does not
-        /// set keep the player's values. Clients receive serverConfig through
-        /// deserializeServerConfig instead.
+        /// Runs only on the host. Clients receive serverConfig through deserializeServerConfig
+        /// instead.
         /// </summary>
         private static void cacheServerConfig()
         {
             Debug.Log($"Caching server config");
-            serverConfig = loadConfigFiles(ServerConfigName);
+            serverConfig = parseConfig(AssetLoader.ReadEmbeddedResource(InternalConfigName)
+                .Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
+            mergeDictionaries(serverConfig, loadConfigFiles(ServerConfigName));
             ZNetPatch.sendConfigFromServer(serializeServerConfig());
         }
 

@@ -49,21 +49,15 @@ namespace ValheimMod.Tests
         }
 
         [Fact]
-        public void MatchingVersionsConnectAndTheClientTakesTheServersSettings()
+        public void MatchingVersionsConnect()
         {
             ZNet client = null;
             try
             {
-                SetServerValue("4.5");
                 client = server.ConnectClient();
                 Frame.Run(0.2f);
                 Assert.Equal(ZNet.ConnectionStatus.Connected, client.GetConnectionStatus());
                 Assert.Single(server.GetPeers());
-
-                // The client's own server file says otherwise; the layer it received wins.
-                SetServerValue("1");
-                ZNet.RunAs(client, ConfigLoader.cacheConfig);
-                Assert.Equal(4.5f, ConfigLoader.getFloat("runestoneCenterHeight"));
             }
             finally
             {
@@ -72,20 +66,33 @@ namespace ValheimMod.Tests
         }
 
         [Fact]
-        public void RefreshServerConfigOnAClientMakesTheServerSendItsFileAgain()
+        public void TheClientTakesEachPushOfTheServersSettingsAndARemovedLineTakesTheBuiltInDefault()
         {
             ZNet client = null;
+            void Refresh()
+            {
+                ZNet.RunAs(client, () => global::Console.instance.TryRunCommand("refreshServerConfig"));
+                Frame.Step();
+            }
             try
             {
                 client = server.ConnectClient();
                 Frame.Run(0.2f);
+                // What the server pushes now waits for the client's next update.
+                client.enabled = false;
                 SetServerValue("6.5");
-                ZNet.RunAs(client, () => global::Console.instance.TryRunCommand("refreshServerConfig"));
-                Frame.Run(0.2f);
+                Refresh();
+                File.WriteAllText(ServerFile, AssetLoader.ReadEmbeddedResource(ConfigLoader.ServerConfigName));
+                Refresh();
 
+                // Server and client share the settings in this process: the server reads a third
+                // value after the client has left, so only the two pushes can set what it reads.
+                foreach (ZNetPeer peer in server.GetPeers()) server.Disconnect(peer);
                 SetServerValue("1");
-                ZNet.RunAs(client, ConfigLoader.cacheConfig);
-                Assert.Equal(6.5f, ConfigLoader.getFloat("runestoneCenterHeight"));
+                ConfigLoader.cacheConfig();
+                client.enabled = true;
+                Frame.Step();
+                Assert.Equal(1.5f, ConfigLoader.getFloat("runestoneCenterHeight"));
             }
             finally
             {
