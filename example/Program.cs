@@ -26,7 +26,9 @@ public static class Program
         while ((line = System.Console.In.ReadLine()) != null)
         {
             System.Console.WriteLine("> " + line);
-            global::Console.instance.TryRunCommand(line);
+            // As in the game, a command that fails is logged and play goes on.
+            try { global::Console.instance.TryRunCommand(line); }
+            catch (Exception e) { System.Console.WriteLine("Error: " + e.GetType().Name + ": " + e.Message); }
             for (int i = 0; i < FramesPerLine; i++) Frame.Step();
             shown.Print();
         }

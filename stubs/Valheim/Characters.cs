@@ -385,6 +385,7 @@ public class Player : Humanoid
         base.Awake();
         s_players.Add(this);
         m_placeRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle");
+        m_inventory.m_onChanged += OnInventoryChanged;
         if (m_eye == null)
         {
             m_eye = new GameObject("EyePos").transform;
@@ -443,6 +444,14 @@ public class Player : Humanoid
         if (Tutorial.instance != null && Tutorial.instance.ShowText(name)) m_shownTutorials.Add(name);
     }
 
+
+    /// <summary>Each item that enters the inventory becomes a known material.</summary>
+    private void OnInventoryChanged()
+    {
+        bool learned = false;
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) learned |= m_knownMaterial.Add(item.m_shared.m_name);
+        if (learned) UpdateKnownRecipesList();
+    }
 
     /// <summary>A recipe or piece is known once every resource it takes is a known material.</summary>
     private void UpdateKnownRecipesList()

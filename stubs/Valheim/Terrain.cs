@@ -431,6 +431,8 @@ public class TerrainComp : MonoBehaviour
             foreach (Heightmap h in heightmaps)
             {
                 TerrainComp comp = h.GetAndCreateTerrainCompiler();
+                // Heights without the modifier, so the op makes its change in the compiler.
+                h.Poke(false);
                 comp.InternalDoOperation(mod.transform.position, settings);
                 comp.Save();
                 h.Poke(false);
