@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
+using UnityEngine;
 using Xunit;
 
 namespace ValheimMod.Tests
@@ -34,6 +35,31 @@ namespace ValheimMod.Tests
             Assert.True(File.Exists(Path.Combine(GameFixture.GameFolder, "BepInEx", "config", "runemagic_server_config.cfg")));
             Assert.Equal("Rune Focus", Localization.instance.Localize("$item_runemagic_runefocus"));
             Assert.NotNull(ObjectDB.instance.GetItemPrefab("RuneFocus"));
+        }
+
+        [Fact]
+        public void DisablingTheModTakesItsPartsAwayAndEnablingPutsThemBack()
+        {
+            ItemDrop.ItemData focus = Game.GiveFocus(10);
+            PieceTable table = focus.m_shared.m_buildPieces;
+            RuneStone stone = UnityEngine.Object.FindObjectsOfType<RuneStone>().First(s => s.GetComponentInParent<Location>().m_locationName == "Runestone_Meadows");
+            try
+            {
+                global::ValheimMod.ValheimMod.disableMod();
+                Frame.Step();
+                Assert.Null(focus.m_shared.m_buildPieces);
+                Assert.DoesNotContain(ObjectDB.instance.m_recipes, r => r.name == "Recipe_RuneFocus");
+                Assert.Null(stone.GetComponent<RunicEnergyAccumulator>());
+            }
+            finally
+            {
+                global::ValheimMod.ValheimMod.enableMod();
+                Frame.Step();
+                Game.ClearInventory();
+            }
+            Assert.Same(table, focus.m_shared.m_buildPieces);
+            Assert.Contains(ObjectDB.instance.m_recipes, r => r.name == "Recipe_RuneFocus");
+            Assert.NotNull(stone.GetComponent<RunicEnergyAccumulator>());
         }
     }
 }
