@@ -4,9 +4,9 @@ using UnityEngine;
 namespace ValheimMod.Monobehaviours
 {
     /// <summary>
-    /// The surface of a water volume as the mod sees it: a collider lying on the surface, so runes
-    /// can be placed on water, and the level and waves the volume reports, which dry-land and
-    /// calm-waters runes change within their radius.
+    /// The surface of a water volume as the mod sees it: a collider lying on the surface, on the
+    /// water's own layer, which the placement ray passes through to the ground below, and the level
+    /// and waves the volume reports, which dry-land and calm-waters runes change within their radius.
     /// </summary>
     public class WaterSurfaceManager : MonoBehaviour
     {
@@ -37,7 +37,7 @@ namespace ValheimMod.Monobehaviours
 
             Bounds bounds = volume.m_collider.bounds;
             GameObject surface = new GameObject("RuneMagicWaterSurface");
-            surface.layer = LayerMask.NameToLayer("piece_nonsolid");
+            surface.layer = LayerMask.NameToLayer("Water");
             surface.transform.position = new Vector3(bounds.center.x, volume.GetWaterSurface(bounds.center, 0f), bounds.center.z);
             surface.transform.SetParent(transform, true);
             BoxCollider collider = surface.AddComponent<BoxCollider>();

@@ -74,7 +74,7 @@ namespace ValheimMod.Tests
         public void DryLandKeepsTheWaterOutAndCalmWatersStillTheWavesWithinTheirRadius()
         {
             Assert.All(Resources.FindObjectsOfTypeAll<WaterVolume>(), v => Assert.NotNull(v.GetComponent<WaterSurfaceManager>()));
-            Assert.True(Physics.Raycast(new Vector3(70, 50, 5), Vector3.down, out RaycastHit hit, 100, LayerMask.GetMask("piece_nonsolid")));
+            Assert.True(Physics.Raycast(new Vector3(70, 50, 5), Vector3.down, out RaycastHit hit, 100, LayerMask.GetMask("Water")));
             Assert.Equal(30f, hit.point.y, 1);
 
             Vector3 shore = Game.Ground(60, -20), sea = new Vector3(70, 30, 17.3f), open = new Vector3(70, 30, 41.3f);
