@@ -15,7 +15,6 @@ namespace ValheimMod.Tests
     [Collection("Game")]
     public class AnalyticsTest
     {
-        private static string ServerFile => ConfigLoader.ConfigPath + ConfigLoader.ServerConfigName;
         private readonly GameFixture game;
 
         public AnalyticsTest(GameFixture game)
@@ -35,7 +34,7 @@ namespace ValheimMod.Tests
 
         private static void Endpoint(int port)
         {
-            File.WriteAllText(ServerFile, AssetLoader.ReadEmbeddedResource(ConfigLoader.ServerConfigName) + "\nanalyticsEndpoint=http://127.0.0.1:" + port + "/analytics\n");
+            Game.WriteServerFile("analyticsEndpoint=http://127.0.0.1:" + port + "/analytics");
             ConfigLoader.cacheConfig();
         }
 

@@ -16,11 +16,6 @@ namespace ValheimMod.Tests
         {
         }
 
-        private static void SetServerValue(string value)
-        {
-            File.WriteAllText(ServerFile, AssetLoader.ReadEmbeddedResource(ConfigLoader.ServerConfigName) + "\nrunestoneCenterHeight=" + value + "\n");
-        }
-
         private void Cleanup(ZNet client)
         {
             if (client) Object.Destroy(client.gameObject);
@@ -80,7 +75,7 @@ namespace ValheimMod.Tests
                 Frame.Run(0.2f);
                 // What the server pushes now waits for the client's next update.
                 client.enabled = false;
-                SetServerValue("6.5");
+                Game.WriteServerFile("runestoneCenterHeight=6.5");
                 Refresh();
                 File.WriteAllText(ServerFile, AssetLoader.ReadEmbeddedResource(ConfigLoader.ServerConfigName));
                 Refresh();
@@ -88,7 +83,7 @@ namespace ValheimMod.Tests
                 // Server and client share the settings in this process: the server reads a third
                 // value after the client has left, so only the two pushes can set what it reads.
                 foreach (ZNetPeer peer in server.GetPeers()) server.Disconnect(peer);
-                SetServerValue("1");
+                Game.WriteServerFile("runestoneCenterHeight=1");
                 ConfigLoader.cacheConfig();
                 client.enabled = true;
                 Frame.Step();

@@ -76,6 +76,15 @@ namespace ValheimMod.Tests
             ConfigLoader.cacheConfig();
         }
 
+        /// <summary>Writes the server file as its template with one more line; reading it is left to the caller.</summary>
+        public static void WriteServerFile(string line)
+        {
+            File.WriteAllText(ConfigLoader.ConfigPath + ConfigLoader.ServerConfigName, AssetLoader.ReadEmbeddedResource(ConfigLoader.ServerConfigName) + "\n" + line + "\n");
+        }
+
+        /// <summary>The runestone of the world's location of that name.</summary>
+        public static RuneStone WorldStone(string location) => Object.FindObjectsOfType<RuneStone>().First(s => s.GetComponentInParent<Location>().m_locationName == location);
+
         /// <summary>Empties the local player's hands and inventory.</summary>
         public static void ClearInventory()
         {

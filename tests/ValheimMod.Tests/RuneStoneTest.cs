@@ -22,8 +22,6 @@ namespace ValheimMod.Tests
 
         private HashSet<string> Known => Traverse.Create(game.Player).Field("m_knownMaterial").GetValue<HashSet<string>>();
 
-        private static RuneStone WorldStone(string location) => UnityEngine.Object.FindObjectsOfType<RuneStone>().First(s => s.GetComponentInParent<Location>().m_locationName == location);
-
         /// <summary>A new runestone location, woken as a zone spawns it.</summary>
         private static RuneStone NewStone(string location, Vector3 position)
         {
@@ -44,8 +42,8 @@ namespace ValheimMod.Tests
         [Fact]
         public void RunestonesButBossStonesStoreEnergyThatRefillsOverTimeEvenUnloaded()
         {
-            Assert.NotNull(WorldStone("Runestone_Meadows").GetComponent<RunicEnergyAccumulator>());
-            Assert.Null(WorldStone("BossStone_Eikthyr").GetComponent<RunicEnergyAccumulator>());
+            Assert.NotNull(Game.WorldStone("Runestone_Meadows").GetComponent<RunicEnergyAccumulator>());
+            Assert.Null(Game.WorldStone("BossStone_Eikthyr").GetComponent<RunicEnergyAccumulator>());
 
             RuneStone stone = NewStone("Runestone_Meadows", Game.Ground(30, -30));
             Assert.NotNull(stone.GetComponent<RunicEnergyAccumulator>());

@@ -42,7 +42,7 @@ namespace ValheimMod.Tests
         {
             ItemDrop.ItemData focus = Game.GiveFocus(10);
             PieceTable table = focus.m_shared.m_buildPieces;
-            RuneStone stone = UnityEngine.Object.FindObjectsOfType<RuneStone>().First(s => s.GetComponentInParent<Location>().m_locationName == "Runestone_Meadows");
+            RuneStone stone = Game.WorldStone("Runestone_Meadows");
             try
             {
                 global::ValheimMod.ValheimMod.disableMod();
