@@ -144,7 +144,7 @@ namespace ValheimMod
         {
             var execAssembly = Assembly.GetExecutingAssembly();
 
-            Stream stream = execAssembly.GetManifestResourceStream(path);
+            using Stream stream = execAssembly.GetManifestResourceStream(path);
             // The resource must hold raw ARGB32 pixels, 4 bytes each, with no file header. For
             // example, 64x64 needs 16384 bytes. There is no mip chain and the data is linear.
             Texture2D texture = new Texture2D((int)size.width, (int)size.height, TextureFormat.ARGB32, false, true);

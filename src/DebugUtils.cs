@@ -224,8 +224,8 @@ namespace ValheimMod
 			gameObject.transform.position = start;
 			gameObject.AddComponent<LineRenderer>();
 			LineRenderer component = gameObject.GetComponent<LineRenderer>();
-			// Each call creates a new GameObject and Material; the Destroy below removes the
-			// object after duration seconds.
+			// Each call creates a new GameObject and Material; the Destroy calls below remove both
+			// after duration seconds.
 			component.material = new Material(Shader.Find("Legacy Shaders/Particles/Alpha Blended Premultiply"));
 			component.startColor = color;
 			component.endColor = color;
@@ -233,6 +233,7 @@ namespace ValheimMod
 			component.endWidth = 0.1f;
 			component.SetPosition(0, start);
 			component.SetPosition(1, end);
+			UnityEngine.Object.Destroy(component.material, duration);
 			UnityEngine.Object.Destroy(gameObject, duration);
 		}
 

@@ -150,8 +150,11 @@ namespace ValheimMod
 						color2.g,
 						color2.b
 					});
-					// A pure black sample makes num3 zero here, so the division gives non-finite
-					// components.
+					// A pure black sample keeps black, since there is no hue to scale up.
+					if (num3 == 0f)
+					{
+						num3 = 1f;
+					}
 					list5.Add(new GradientColorKey(new Color(color2.r / num3, color2.g / num3, color2.b / num3, 1f), num2));
 					list6.Add(new GradientAlphaKey(0f, num2));
 				}

@@ -35,9 +35,7 @@ namespace ValheimMod
 			foreach (string name in layerNames)
 			{
 				int num2 = LayerMaskUtils.NameToLayer(name);
-				// Adding bits relies on distinct layers; a name passed twice adds its bit twice
-				// and changes the mask.
-				num += 1 << num2;
+				num |= 1 << num2;
 			}
 			return num;
 		}

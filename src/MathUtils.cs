@@ -10,8 +10,7 @@ namespace ValheimMod {
         }
 
         public static float LerpUnclamped(float a, float b, float t) {
-            // The weights are swapped compared with Mathf.Lerp: t = 1 gives a and t = 0 gives b.
-            return a * t + b * (1f - t);
+            return a * (1f - t) + b * t;
         }
 
         /// <summary>
@@ -63,12 +62,12 @@ namespace ValheimMod {
                     vertices[i] += normals[i] * 0.1f;
                 }
 
-                var localRay = new Ray(filter.transform.InverseTransformPoint(raycast.origin), filter.transform.InverseTransformDirection(raycast.direction));
+                var localRay = new Ray(filter.transform.InverseTransformPoint(raycast.origin), filter.transform.InverseTransformVector(raycast.direction));
 
                 for (int i = 0; i < indices.Length; i += 3) {
                     if (IntersectRayTriangle(localRay, vertices[indices[i]], vertices[indices[i + 1]], vertices[indices[i + 2]], true, out var hitInfo)) {
                         // Since mesh is disproprtionately scaled we need to convert these back to world units so we can compare distance correctly
-                        float localizedDistance = filter.transform.TransformDirection(hitInfo.normal).magnitude * hitInfo.distance;
+                        float localizedDistance = filter.transform.TransformVector(localRay.direction).magnitude * hitInfo.distance;
 
                         if (localizedDistance < result.closest.distance) {
                             result.closest = hitInfo;

@@ -38,6 +38,8 @@ namespace ValheimMod {
             this.gridWidth = (int)Math.Ceiling(width / cellSize);
             this.gridHeight = (int)Math.Ceiling(height / cellSize);
             this.grid = new Vector2[gridWidth * gridHeight];
+            // Empty cells hold a point at infinity, so no candidate is ever too close to one.
+            Array.Fill(this.grid, new Vector2(float.PositiveInfinity, float.PositiveInfinity));
 
             this.queue = new List<Vector2>();
 
@@ -104,8 +106,6 @@ namespace ValheimMod {
             for (int gridUppercaseY = startRow; gridUppercaseY < endRow; gridUppercaseY++) {
                 int gridRow = gridUppercaseY * gridWidth;
                 for (int gridX = startColumn; gridX < endColumn; gridX++) {
-                    // Empty cells hold (0,0), so a candidate within r of the corner is rejected as
-                    // if a sample were there.
                     var sample = grid[gridRow + gridX];
                     float dx = sample.x - x;
                     float dy = sample.y - y;

@@ -147,11 +147,9 @@ namespace ValheimMod
             // Configure recipe - this gets a prefab
             recipe.name = "Recipe_" + recipeConfig.itemName;
             recipe.m_item = item.GetComponent<ItemDrop>();
-            // The amount and station level are fixed here. The quantity and minStationLevel from
-            // the config are not applied.
-            recipe.m_amount = 1;
+            recipe.m_amount = recipeConfig.quantity;
             recipe.m_enabled = true;
-            recipe.m_minStationLevel = 2;
+            recipe.m_minStationLevel = recipeConfig.minStationLevel;
 
             if (!string.IsNullOrEmpty(recipeConfig.stationName))
             {

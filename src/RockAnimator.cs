@@ -29,6 +29,8 @@ namespace ValheimMod {
 
         private GameObject vfxPrefab;
 
+        private Rigidbody addedBody;
+
         int solidLayerMask;
         int terrainLayerMask;
 
@@ -83,7 +85,7 @@ namespace ValheimMod {
             // The kinematic, fully frozen body lets the object move by transform without being
             // pushed by physics. It is removed when the rise ends.
             if (GetComponent<Rigidbody>() == null) {
-                gameObject.AddComponent<Rigidbody>();
+                addedBody = gameObject.AddComponent<Rigidbody>();
                 var body = GetComponent<Rigidbody>();
                 body.mass = 1f;
                 body.useGravity = false;
@@ -197,9 +199,18 @@ namespace ValheimMod {
                 }
 
                 Debug.Log("Destroying rockAnimator");
-                Destroy(gameObject.GetComponent<Rigidbody>());
+                if (addedBody != null) {
+                    Destroy(addedBody);
+                }
                 Destroy(runeBlocker);
                 Destroy(this);
+            }
+        }
+
+        private void OnDestroy() {
+            // A rock unloaded before its rise ends takes its blocker with it.
+            if (runeBlocker != null) {
+                Destroy(runeBlocker);
             }
         }
     }

@@ -219,8 +219,7 @@ namespace ValheimMod
                 //If there was nothing destructible found, we hit terrain, so don't do anything
                 if (component == null)
                 {
-                    // This return skips the Destroy call at the end, so the destroyer object
-                    // remains.
+                    ZNetScene.instance.Destroy(this.gameObject);
                     return;
                 }
                 //The hull is the main part that must be destroyed. If this got a hull entity, destroy it and spawn a second RockDestroyer for the remaining half.

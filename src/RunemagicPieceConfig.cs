@@ -19,9 +19,8 @@ namespace ValheimMod
             string costName = "energyCost_" + Utils.GetPrefabName(piece.gameObject);
             // A missing cost key means the rune is free.
             float cost = ConfigLoader.containsKey(costName, false) ? ConfigLoader.getFloat(costName, false) : 0f;
-            // This compares the raw object name rather than the prefab name used above. The match
-            // skips both the config cost and size scaling.
-            if (piece.gameObject.name.Equals("runemagic_passive_Decumberance"))
+            // The match skips both the config cost and size scaling.
+            if (Utils.GetPrefabName(piece.gameObject).Equals("runemagic_passive_Decumberance"))
             {
                 return ScriptableObjects.SE_Decumberance.getCostPerSecond(Player.m_localPlayer);
             }

@@ -146,6 +146,11 @@ namespace ValheimMod.Patches
                     "",
                     delegate (Terminal.ConsoleEventArgs args)
                     {
+                        if (args.Length <= 1)
+                        {
+                            args.Context.AddString("Usage: weather [environment name, or - for the default]");
+                            return;
+                        }
                         String weatherName = args[1];
                         // A dash clears the forced weather.
                         if(weatherName == "-") {

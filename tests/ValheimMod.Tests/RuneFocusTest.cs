@@ -24,6 +24,7 @@ namespace ValheimMod.Tests
 
             Recipe recipe = Assert.Single(ObjectDB.instance.m_recipes, r => r.name == "Recipe_RuneFocus");
             Assert.Equal("piece_workbench", recipe.m_craftingStation.name);
+            Assert.Equal(1, recipe.GetRequiredStationLevel(1));
             Assert.Equal(new[] { "Ruby:6", "Stone:1" }, recipe.m_resources.Select(r => r.m_resItem.name + ":" + r.m_amount));
             PieceTable hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
             Piece stone = Assert.Single(hammer.m_pieces, p => p.name == "runemagic_StandingStone").GetComponent<Piece>();
