@@ -103,8 +103,7 @@ namespace ValheimMod.Monobehaviours
             {
                 innerAdjustingSurfaces[i].transform.localPosition = toCam * (i + 1) * -visOffset;
             }
-            // This loop starts at index 1, so the first outer surface is never moved.
-            for (int i = 1; i < outerAdjustingSurfaces.Count; i++)
+            for (int i = 0; i < outerAdjustingSurfaces.Count; i++)
             {
                 outerAdjustingSurfaces[i].transform.localPosition = toCam * (i + 1) * visOffset;
             }

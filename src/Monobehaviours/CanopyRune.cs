@@ -36,6 +36,7 @@ namespace ValheimMod.Monobehaviours
 			if (PlayerPatch.PlayerCreatingGhost)
 			{
 				Destroy(this);
+				return;
 			}
 
 			// A separate root object, not a child. Update moves it to the rune and OnDestroy must
@@ -126,6 +127,11 @@ namespace ValheimMod.Monobehaviours
 						if (CanopyRune.alwaysBlockParticleSystems.Contains(particleSystem.name) ||
 							(ConfigLoader.getBool("canopyRune_blockParticles") && relevantParticleSystems.Contains(particleSystem.name)))
 						{
+							// SetParticles keeps only the particles written back, so all are read.
+							if (CanopyRune.particles.Length < particleSystem.particleCount)
+							{
+								CanopyRune.particles = new ParticleSystem.Particle[particleSystem.particleCount];
+							}
 							int num = particleSystem.GetParticles(CanopyRune.particles);
 							for (int i = 0; i < num; i++)
 							{

@@ -31,8 +31,7 @@ namespace ValheimMod.Monobehaviours
         ParticleSystemForceField demisterField;
         /// <summary>
         /// One buffer is shared by every instance. Each use fills it and writes it back inside one
-        /// call, so nothing carries over. Only the first 256 particles of a system are read per
-        /// pass.
+        /// call, so nothing carries over. It grows to hold every live particle of a system.
         /// </summary>
         static ParticleSystem.Particle[] particles = new ParticleSystem.Particle[256];
         static List<CanopyRune_OldNoRainshadow> allInstances = new List<CanopyRune_OldNoRainshadow>();
@@ -112,7 +111,11 @@ namespace ValheimMod.Monobehaviours
                     {
                         if (relevantParticleSystems.Contains(particleSystem.name))
                         {
-
+                            // SetParticles keeps only the particles written back, so all are read.
+                            if (CanopyRune_OldNoRainshadow.particles.Length < particleSystem.particleCount)
+                            {
+                                CanopyRune_OldNoRainshadow.particles = new ParticleSystem.Particle[particleSystem.particleCount];
+                            }
                             int num = particleSystem.GetParticles(CanopyRune_OldNoRainshadow.particles);
                             for (int i = 0; i < num; i++)
                             {

@@ -65,8 +65,7 @@ namespace ValheimMod.Monobehaviours
 		public void OnWillRenderObject()
 		{
 			var cam = Camera.current;
-			// This condition is true for any camera, so the method always returns here.
-			if (!cam || cam)
+			if (!cam)
 				return;
 
 			DecalManager.registerCamera(cam);

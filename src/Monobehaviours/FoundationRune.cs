@@ -482,7 +482,7 @@ namespace ValheimMod.Monobehaviours
             float clearance = effectRadius * (1 + fadeOutPercent) + heightmapWidth;
 
             //Precalculate the heights of the (2n+1)x(2n+1) square the circle blits over
-            int n = Mathf.CeilToInt(clearance / columnWidth);
+            int n = Mathf.CeilToInt(clearance / heightmapWidth);
 
 
             Heightmap actualHmap = TerrainHolder.findHeightmap(transform.position);

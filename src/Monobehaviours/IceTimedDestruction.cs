@@ -203,7 +203,7 @@ namespace ValheimMod.Monobehaviours
         {
             foreach (IceTimedDestruction instance in allInstances)
             {
-                if (instance.getScaleDueToPlayer(player) > 0)
+                if (instance.m_nview != null && instance.m_nview.IsValid() && instance.getScaleDueToPlayer(player) > 0)
                 {
                     return true;
                 }

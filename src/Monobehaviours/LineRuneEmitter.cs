@@ -47,6 +47,8 @@ namespace ValheimMod.Monobehaviours
                 // Speed comes from the networked object so every client uses the same value,
                 // defaulting to 7 when none was stored.
                 runeSpawner.speed = GetComponent<ZNetView>().GetZDO().GetFloat(LineRuneEmitter.SPEED_KEY, 7);
+                // The target goes a second after the spawner reaches it, and the spawner with it.
+                Destroy(target, Vector3.Distance(instance.transform.position, target.transform.position) / runeSpawner.speed + 1f);
                 runeSpawner.emissionDistance = ConfigLoader.getFloat("emissionDistance");
                 runeSpawner.activeRunes = ConfigLoader.getInt("oceanCurrentActiveRunes");
                 var color = ColorUtils.applyIntensity(new Color(0, 130f/255, 1), ConfigLoader.getFloat("oceanCurrentRuneIntensity"));
@@ -60,8 +62,8 @@ namespace ValheimMod.Monobehaviours
         void OnDrawGizmos() {
             Gizmos.matrix = transform.localToWorldMatrix;
             Gizmos.color = Color.blue;
-            // Blue box is the travel region in front of the origin, white is the emission line.
-            Gizmos.DrawWireCube(Vector3.forward * distance/2, new Vector3(length,0.1f,distance));
+            // Blue box is the travel region around the origin, white is the emission line.
+            Gizmos.DrawWireCube(Vector3.zero, new Vector3(length,0.1f,distance));
             Gizmos.color = Color.white;
             Gizmos.DrawWireCube(Vector3.zero, new Vector3(length, 0.1f, 0.1f));
         }

@@ -88,8 +88,8 @@ namespace ValheimMod.Monobehaviours
             }
             else
             {
-                // Non-owners have no TerrainHolder and only mirror the glow from the synced
-                // radius.
+                // Non-owners have no TerrainHolder until they take the rune over, and only mirror
+                // the glow from the synced radius.
                 effectRadius = view.GetZDO().GetFloat(BASE_RADIUS_KEY, 0);
                 glowVFX.transform.localScale = new Vector3(vfxScaleAdjust, 1, vfxScaleAdjust);
                 setVFXInnerRadius(0);
@@ -134,6 +134,14 @@ namespace ValheimMod.Monobehaviours
 
         private void UpdateOwner()
         {
+            // A client that takes the rune over from its first owner builds its own holder.
+            if (terrainHolder == null)
+            {
+                List<Heightmap> surroundingHeightmaps = new List<Heightmap>();
+                Heightmap.FindHeightmap(this.transform.position, effectRadius + 1, surroundingHeightmaps);
+                terrainHolder = new TerrainHolder(surroundingHeightmaps);
+                terrainHolder.claimOwnership();
+            }
             //propagate repainting outward progressively
             currentRadius += repaintSpeed * Time.deltaTime;
             // The radius stops at effectRadius; the equality check in the cleanup below relies on

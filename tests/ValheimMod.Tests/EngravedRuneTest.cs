@@ -36,6 +36,12 @@ namespace ValheimMod.Tests
                 Assert.Equal(1f, EnvManPatch.canopyActiveFactor);
                 Assert.Equal(1f, under.GetHealthPercentage());
                 Assert.True(open.GetHealthPercentage() < 1f);
+                // Rain outside the dome is left alone, however heavy.
+                ParticleSystem rain = EnvMan.instance.GetCurrentEnvironment().m_psystems[0].GetComponentInChildren<ParticleSystem>();
+                rain.settings.maxParticles = 4000;
+                rain.Emit(3500);
+                Frame.Step();
+                Assert.Equal(3500, rain.particleCount);
 
                 Weather("Clear", 3);
                 Assert.Equal(0f, EnvManPatch.canopyActiveFactor);

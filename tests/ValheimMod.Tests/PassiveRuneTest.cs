@@ -95,6 +95,8 @@ namespace ValheimMod.Tests
                 Assert.Equal(0, body.velocity.z, 3);
                 GameObject current = Object.FindObjectsOfType<LineRuneEmitter>().Single().gameObject;
                 Assert.Equal(new Vector3(70, 29.5f, -30), current.transform.position);
+                Game.Seconds(3);
+                Assert.InRange(Object.FindObjectsOfType<Transform>().Count(t => t.name == "targetOffset" && t.parent == null), 1, 20);
 
                 game.Player.StartShipControl(null);
                 Frame.Step();
@@ -147,6 +149,14 @@ namespace ValheimMod.Tests
                 Assert.Contains(ice, i => i.transform.position.x < swimming.x - 3);
                 Assert.Contains(ice, i => i.transform.position.x > swimming.x + 3);
                 Assert.All(ice, i => Assert.InRange(Utils.DistanceXZ(i.transform.position, swimming), 0, 12));
+                Assert.Contains(ice, i => i.transform.localScale.x > 0);
+
+                // Ice taken out of the world counts for nothing, even before it is gone, and
+                // freezes again.
+                foreach (var i in ice) ZNetScene.instance.Destroy(i.gameObject);
+                Assert.False(IceTimedDestruction.anyInstancesActiveForPlayer(game.Player));
+                Game.Seconds(2);
+                ice = Object.FindObjectsOfType<IceTimedDestruction>().Where(i => i.GetComponent<ZNetView>() != null).ToList();
                 Assert.Contains(ice, i => i.transform.localScale.x > 0);
 
                 Game.ClearInventory();

@@ -65,6 +65,17 @@ namespace ValheimMod.Tests
             Assert.Equal(Untouched(-21, 22), Height(-21, 22), 3);
             Assert.NotEqual(new Color(1, 0, 0, 1), Paint(-20, 20));
             Assert.Equal(Untouched(-20, 32) + 2, Height(-20, 32), 3);
+
+            // A rune that another client placed goes on when this one takes it over.
+            Op(-20, -20, Raise(2));
+            ZDO placed = ZDOMan.instance.CreateNewZDO(Game.Ground(-20, -20), "runemagic_RestoreTerrain".GetStableHashCode());
+            placed.Set("effectRadius", 8f);
+            placed.SetOwner(12345);
+            Frame.Step();
+            ZNetView view = ZNetScene.instance.FindInstance(placed).GetComponent<ZNetView>();
+            view.ClaimOwnership();
+            RunUntilGone(view.gameObject, 30);
+            Assert.Equal(Untouched(-20, -20), Height(-20, -20), 3);
         }
 
         [Fact]

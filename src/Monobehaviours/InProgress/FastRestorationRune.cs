@@ -30,7 +30,7 @@ public class FastRestorationRune : MonoBehaviour, ZNetViewHook, ResizableRune
 
     public void PostZNetViewAwake(ZNetView view)
     {
-        
+        nview = view;
     }
 
     // ResizableRune implementation
@@ -39,6 +39,10 @@ public class FastRestorationRune : MonoBehaviour, ZNetViewHook, ResizableRune
         // This sets only the target radius. currentRadius is the shown radius and is tracked
         // separately.
         effectRadius = size;
+        if (nview != null && nview.IsOwner())
+        {
+            nview.GetZDO().Set(BASE_RADIUS_KEY, size);
+        }
     }
 
     public float getSize()
