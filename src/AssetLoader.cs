@@ -15,7 +15,7 @@ namespace ValheimMod
         private static Dictionary<string, AssetBundle> loadedBundles = new Dictionary<string, AssetBundle>();
         private static Dictionary<string, GameObject> cachedPrefabs = new Dictionary<string, GameObject>();
 
-        private const string DefaultConfigPath = "ValheimMod.Resources.";
+        private const string ResourcePathPrefix = "ValheimMod.Resources.";
         private const string AssetBundleName = "testitem";
 
         private const string PrefabPathPrefix = "Assets/CustomPrefabs/";
@@ -41,9 +41,9 @@ namespace ValheimMod
         public static Sprite GetSpriteFromAssetBundle(string spriteName)
         {
             // No extension is appended, so spriteName must include it.
-            string prefabPath = SpritePathPrefix + spriteName;
+            string spritePath = SpritePathPrefix + spriteName;
             AssetBundle assetBundle = GetAssetBundleFromResources(AssetBundleName);
-            return assetBundle.LoadAsset<Sprite>(prefabPath);
+            return assetBundle.LoadAsset<Sprite>(spritePath);
         }
 
         public static Sprite GetSpriteFromAssetBundle(string resourceName, string spriteName)
@@ -71,18 +71,18 @@ namespace ValheimMod
 
         public static StatusEffect GetScriptableObject(string name)
         {
-            string prefabPath = ScriptableObjectPathPrefix + name + ".asset";
+            string assetPath = ScriptableObjectPathPrefix + name + ".asset";
             AssetBundle assetBundle = GetAssetBundleFromResources(AssetBundleName);
-            return assetBundle.LoadAsset<StatusEffect>(prefabPath);
+            return assetBundle.LoadAsset<StatusEffect>(assetPath);
         }
 
         public static Mesh GetMesh(string containerName, string meshName)
         {
-            string prefabPath = MeshPathPrefix + containerName;
+            string containerPath = MeshPathPrefix + containerName;
             AssetBundle assetBundle = GetAssetBundleFromResources(AssetBundleName);
-            GameObject cubes = assetBundle.LoadAsset<GameObject>(prefabPath);
+            GameObject container = assetBundle.LoadAsset<GameObject>(containerPath);
             // Only direct children are searched, and null is returned when none has meshName.
-            foreach (Transform child in cubes.transform)
+            foreach (Transform child in container.transform)
             {
                 if (child.gameObject.name.Equals(meshName))
                 {
@@ -116,7 +116,7 @@ namespace ValheimMod
             var assembly = Assembly.GetExecutingAssembly();
             // The path is the default namespace plus name, for example
             // "ValheimMod.Resources.config.json".
-            string resourcePath = $"{DefaultConfigPath}{name}";
+            string resourcePath = $"{ResourcePathPrefix}{name}";
             using (var stream = assembly.GetManifestResourceStream(resourcePath))
             using (var reader = new StreamReader(stream))
                 return reader.ReadToEnd();

@@ -20,9 +20,9 @@ namespace ValheimMod
                 return;
             }
             GameObject runeFocusPrefab = ObjectDB.instance.GetItemPrefab("RuneFocus");
-            ItemDrop rudeFocusItem = runeFocusPrefab.GetComponent<ItemDrop>();
+            ItemDrop runeFocusItem = runeFocusPrefab.GetComponent<ItemDrop>();
 
-            PieceTable runeFocusTable = rudeFocusItem.m_itemData.m_shared.m_buildPieces;
+            PieceTable runeFocusTable = runeFocusItem.m_itemData.m_shared.m_buildPieces;
 
             
             foreach (PlaceableBoulderConfig boulderConfig in ValheimMod.BoulderConfigs)
@@ -143,9 +143,9 @@ namespace ValheimMod
                                                     false);
 
             // Grab mesh and shift its vertices
-            MeshFilter mesh = segment.GetComponentInChildren<MeshFilter>();
-            Mesh curMeshFilter = mesh.mesh;
-            Vector3[] vertices = curMeshFilter.vertices;
+            MeshFilter meshFilter = segment.GetComponentInChildren<MeshFilter>();
+            Mesh mesh = meshFilter.mesh;
+            Vector3[] vertices = mesh.vertices;
 
             // Compensate for parent object's scale
             float parentScaleFactor = 1.0f / segments;
@@ -165,7 +165,7 @@ namespace ValheimMod
                 vertices[i].z += centerOffset.y; // Shift lat
             }
             // Changes go to the per-instance mesh from .mesh, not the shared asset.
-            curMeshFilter.vertices = vertices;
+            mesh.vertices = vertices;
 
             return segment;
         }

@@ -74,10 +74,9 @@ namespace ValheimMod
 			// A node with 100 or more children is not expanded; only its child count is logged.
 			if (obj.transform.childCount < 100)
 			{
-				foreach (object obj2 in obj.transform)
+				foreach (Transform child in obj.transform)
 				{
-					Transform transform = (Transform)obj2;
-					DebugUtils.printGameObjectDebugInfoHierarchy(transform.gameObject, level + 1);
+					DebugUtils.printGameObjectDebugInfoHierarchy(child.gameObject, level + 1);
 				}
 				return;
 			}
@@ -138,10 +137,9 @@ namespace ValheimMod
 			DebugUtils.printParticleSystemDebugInfo(prefix, obj);
 			if (obj.transform.childCount < 100)
 			{
-				foreach (object obj2 in obj.transform)
+				foreach (Transform child in obj.transform)
 				{
-					Transform transform = (Transform)obj2;
-					DebugUtils.printParticleSystemDebugInfoHierarchy(transform.gameObject, level + 1);
+					DebugUtils.printParticleSystemDebugInfoHierarchy(child.gameObject, level + 1);
 				}
 				return;
 			}
@@ -188,27 +186,25 @@ namespace ValheimMod
 		/// </summary>
 		public static void deepObjectComparison(object a, object b)
 		{
-			List<string> list = new List<string>();
-			foreach (object obj in TypeDescriptor.GetProperties(a))
+			List<string> namesOfA = new List<string>();
+			foreach (PropertyDescriptor propertyDescriptor in TypeDescriptor.GetProperties(a))
 			{
-				PropertyDescriptor propertyDescriptor = (PropertyDescriptor)obj;
 				string name = propertyDescriptor.Name;
-				list.Add(name);
-				object value = propertyDescriptor.GetValue(a);
-				object value2 = propertyDescriptor.GetValue(b);
-				Debug.Log(string.Format("{0}: {1} | {2}", name, value, value2));
+				namesOfA.Add(name);
+				object valueOfA = propertyDescriptor.GetValue(a);
+				object valueOfB = propertyDescriptor.GetValue(b);
+				Debug.Log(string.Format("{0}: {1} | {2}", name, valueOfA, valueOfB));
 			}
-			foreach (object obj2 in TypeDescriptor.GetProperties(b))
+			foreach (PropertyDescriptor propertyDescriptor in TypeDescriptor.GetProperties(b))
 			{
-				PropertyDescriptor propertyDescriptor2 = (PropertyDescriptor)obj2;
-				string name2 = propertyDescriptor2.Name;
-				if (!list.Contains(name2))
+				string name = propertyDescriptor.Name;
+				if (!namesOfA.Contains(name))
 				{
 					// The property comes from b's descriptors, so reading it from a depends on a
 					// exposing the same property.
-					object value3 = propertyDescriptor2.GetValue(a);
-					object value4 = propertyDescriptor2.GetValue(b);
-					Debug.Log(string.Format("{0}: {1} | {2}", name2, value3, value4));
+					object valueOfA = propertyDescriptor.GetValue(a);
+					object valueOfB = propertyDescriptor.GetValue(b);
+					Debug.Log(string.Format("{0}: {1} | {2}", name, valueOfA, valueOfB));
 				}
 			}
 		}
@@ -222,18 +218,17 @@ namespace ValheimMod
 			}
 			GameObject gameObject = new GameObject();
 			gameObject.transform.position = start;
-			gameObject.AddComponent<LineRenderer>();
-			LineRenderer component = gameObject.GetComponent<LineRenderer>();
+			LineRenderer lineRenderer = gameObject.AddComponent<LineRenderer>();
 			// Each call creates a new GameObject and Material; the Destroy calls below remove both
 			// after duration seconds.
-			component.material = new Material(Shader.Find("Legacy Shaders/Particles/Alpha Blended Premultiply"));
-			component.startColor = color;
-			component.endColor = color;
-			component.startWidth = 0.1f;
-			component.endWidth = 0.1f;
-			component.SetPosition(0, start);
-			component.SetPosition(1, end);
-			UnityEngine.Object.Destroy(component.material, duration);
+			lineRenderer.material = new Material(Shader.Find("Legacy Shaders/Particles/Alpha Blended Premultiply"));
+			lineRenderer.startColor = color;
+			lineRenderer.endColor = color;
+			lineRenderer.startWidth = 0.1f;
+			lineRenderer.endWidth = 0.1f;
+			lineRenderer.SetPosition(0, start);
+			lineRenderer.SetPosition(1, end);
+			UnityEngine.Object.Destroy(lineRenderer.material, duration);
 			UnityEngine.Object.Destroy(gameObject, duration);
 		}
 

@@ -13,7 +13,7 @@ namespace ValheimMod
 		public static ParticleSystem CopyParticleSystem(ParticleSystem original, GameObject destination)
 		{
 			ParticleSystem particleSystem = GameObjectUtils.CopyComponent<ParticleSystem>(original, destination);
-			ParticleSystemRenderer particleSystemRenderer = GameObjectUtils.CopyComponent<ParticleSystemRenderer>(original.gameObject.GetComponent<ParticleSystemRenderer>(), destination);
+			GameObjectUtils.CopyComponent<ParticleSystemRenderer>(original.gameObject.GetComponent<ParticleSystemRenderer>(), destination);
 			GameObjectUtils.CopyFields<ParticleSystem.MainModule>(original.main, particleSystem.main);
 			GameObjectUtils.CopyFields<ParticleSystem.EmissionModule>(original.emission, particleSystem.emission);
 			GameObjectUtils.CopyFields<ParticleSystem.ShapeModule>(original.shape, particleSystem.shape);
@@ -44,15 +44,15 @@ namespace ValheimMod
 		/// </summary>
 		public static T CopyComponent<T>(T original, GameObject destination) where T : Component
 		{
-			global::System.Type type = original.GetType();
-			T t = destination.GetComponent(type) as T;
+			System.Type type = original.GetType();
+			T copy = destination.GetComponent(type) as T;
 			// Uses Unity's bool conversion, so a destroyed component also counts as missing.
-			if (!t)
+			if (!copy)
 			{
-				t = (destination.AddComponent(type) as T);
+				copy = destination.AddComponent(type) as T;
 			}
-			GameObjectUtils.CopyFields<T>(original, t);
-			return t;
+			GameObjectUtils.CopyFields<T>(original, copy);
+			return copy;
 		}
 
 		/// <summary>
@@ -61,7 +61,7 @@ namespace ValheimMod
 		/// </summary>
 		public static void CopyFields<T>(T original, T dst)
 		{
-			global::System.Type type = original.GetType();
+			System.Type type = original.GetType();
 			FieldInfo[] fields = type.GetFields();
 			foreach (FieldInfo fieldInfo in fields)
 			{
@@ -73,24 +73,24 @@ namespace ValheimMod
 				}
 			}
 			PropertyInfo[] properties = type.GetProperties();
-			Dictionary<string, PropertyInfo> dictionary = new Dictionary<string, PropertyInfo>();
+			Dictionary<string, PropertyInfo> propertiesByName = new Dictionary<string, PropertyInfo>();
 			foreach (PropertyInfo propertyInfo in properties)
 			{
-				dictionary[propertyInfo.Name] = propertyInfo;
-				if (propertyInfo.CanWrite && propertyInfo.CanWrite && !(propertyInfo.Name == "name") && !(propertyInfo.Name == "material") && !(propertyInfo.Name == "materials"))
+				propertiesByName[propertyInfo.Name] = propertyInfo;
+				if (propertyInfo.CanWrite && propertyInfo.Name != "name" && propertyInfo.Name != "material" && propertyInfo.Name != "materials")
 				{
 					propertyInfo.SetValue(dst, propertyInfo.GetValue(original, null), null);
 				}
 			}
-			if (dictionary.ContainsKey("material") && dictionary.ContainsKey("sharedMaterial"))
+			if (propertiesByName.ContainsKey("material") && propertiesByName.ContainsKey("sharedMaterial"))
 			{
 				Debug.Log("Setting material property");
-				dictionary["material"].SetValue(dst, dictionary["sharedMaterial"].GetValue(original, null), null);
+				propertiesByName["material"].SetValue(dst, propertiesByName["sharedMaterial"].GetValue(original, null), null);
 			}
-			if (dictionary.ContainsKey("materials") && dictionary.ContainsKey("sharedMaterials"))
+			if (propertiesByName.ContainsKey("materials") && propertiesByName.ContainsKey("sharedMaterials"))
 			{
 				Debug.Log("Setting materials property");
-				dictionary["materials"].SetValue(dst, dictionary["sharedMaterials"].GetValue(original, null), null);
+				propertiesByName["materials"].SetValue(dst, propertiesByName["sharedMaterials"].GetValue(original, null), null);
 			}
 		}
 
@@ -104,57 +104,50 @@ namespace ValheimMod
 			// ignored.
 			if (root == leaf)
 			{
-				GameObject gameObject = new GameObject();
-				gameObject.transform.parent = root.transform;
-				gameObject.transform.localPosition = default(Vector3);
-				gameObject.transform.localRotation = Quaternion.identity;
-				gameObject.transform.localScale = new Vector3(1f, 1f, 1f);
-				gameObject.layer = leaf.layer;
-				return gameObject;
+				GameObject identityChild = new GameObject();
+				identityChild.transform.parent = root.transform;
+				identityChild.transform.localPosition = default(Vector3);
+				identityChild.transform.localRotation = Quaternion.identity;
+				identityChild.transform.localScale = new Vector3(1f, 1f, 1f);
+				identityChild.layer = leaf.layer;
+				return identityChild;
 			}
-			string name = leaf.name;
-			GameObject gameObject2 = new GameObject(leaf.name);
-			GameObject gameObject3 = gameObject2;
-			GameObject gameObject4 = new GameObject();
-			gameObject3.transform.parent = gameObject4.transform;
-			gameObject3.layer = leaf.layer;
-			gameObject3.transform.localPosition = leaf.transform.localPosition;
-			gameObject3.transform.localRotation = leaf.transform.localRotation;
-			gameObject3.transform.localScale = leaf.transform.localScale;
+			string leafName = leaf.name;
+			GameObject leafCopy = new GameObject(leaf.name);
+			GameObject currentCopy = leafCopy;
+			GameObject parentCopy = new GameObject();
+			currentCopy.transform.parent = parentCopy.transform;
+			currentCopy.layer = leaf.layer;
+			currentCopy.transform.localPosition = leaf.transform.localPosition;
+			currentCopy.transform.localRotation = leaf.transform.localRotation;
+			currentCopy.transform.localScale = leaf.transform.localScale;
 			// Each step makes a new outer object that takes the place of the previous parent in
 			// the copy.
 			while (leaf.transform.parent != null && leaf.transform.parent.gameObject != root)
 			{
 				leaf = leaf.transform.parent.gameObject;
-				gameObject3 = gameObject4;
-				gameObject4 = new GameObject();
-				gameObject3.name = leaf.name;
-				gameObject3.layer = leaf.layer;
-				gameObject3.transform.parent = gameObject4.transform;
-				gameObject3.transform.localPosition = leaf.transform.localPosition;
-				gameObject3.transform.localRotation = leaf.transform.localRotation;
-				gameObject3.transform.localScale = leaf.transform.localScale;
+				currentCopy = parentCopy;
+				parentCopy = new GameObject();
+				currentCopy.name = leaf.name;
+				currentCopy.layer = leaf.layer;
+				currentCopy.transform.parent = parentCopy.transform;
+				currentCopy.transform.localPosition = leaf.transform.localPosition;
+				currentCopy.transform.localRotation = leaf.transform.localRotation;
+				currentCopy.transform.localScale = leaf.transform.localScale;
 			}
 			// Reaching a scene root without meeting root means leaf is not below root.
 			if (leaf.transform.parent == null)
 			{
-				throw new global::System.Exception(string.Concat(new string[]
-				{
-					"Leaf ",
-					name,
-					" doesn't have ",
-					root.name,
-					" in its hierarchy"
-				}));
+				throw new System.Exception("Leaf " + leafName + " doesn't have " + root.name + " in its hierarchy");
 			}
 			// The outermost copy matches root's direct child position in the chain and is reset to
 			// identity under its new parent.
-			gameObject4.transform.parent = (attachTo ?? root).transform;
-			gameObject4.layer = (attachTo ?? root).layer;
-			gameObject4.transform.localPosition = default(Vector3);
-			gameObject4.transform.localRotation = Quaternion.identity;
-			gameObject4.transform.localScale = new Vector3(1f, 1f, 1f);
-			return gameObject2;
+			parentCopy.transform.parent = (attachTo ?? root).transform;
+			parentCopy.layer = (attachTo ?? root).layer;
+			parentCopy.transform.localPosition = default(Vector3);
+			parentCopy.transform.localRotation = Quaternion.identity;
+			parentCopy.transform.localScale = new Vector3(1f, 1f, 1f);
+			return leafCopy;
 		}
 	}
 }

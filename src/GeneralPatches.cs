@@ -205,8 +205,8 @@ namespace ValheimMod
 
             // UpdateItemHashes is private; it is called by reflection so the new items can be
             // found by hash lookups.
-            var methodIn = typeof(ObjectDB).GetMethod("UpdateItemHashes", BindingFlags.NonPublic | BindingFlags.Instance);
-            methodIn.Invoke(ObjectDB.instance, new object[] { });
+            var updateItemHashes = typeof(ObjectDB).GetMethod("UpdateItemHashes", BindingFlags.NonPublic | BindingFlags.Instance);
+            updateItemHashes.Invoke(ObjectDB.instance, new object[] { });
         }
 
         public static void TryRegisterRecipes()
@@ -256,7 +256,7 @@ namespace ValheimMod
                 if (rigidbody != null)
                 {
                     Vector3 force = UnityEngine.Random.insideUnitSphere;
-                    force.y = (float)Math.Abs((double)force.y);
+                    force.y = Mathf.Abs(force.y);
                     // VelocityChange ignores mass, so every item gets an upward kick of up to 5
                     // m/s.
                     rigidbody.AddForce(force * 5f, ForceMode.VelocityChange);

@@ -16,12 +16,12 @@ namespace ValheimMod
 		public static void rescaleAlphaTimes(Gradient grad, float minBound, float maxBound)
 		{
 			GradientAlphaKey[] alphaKeys = grad.alphaKeys;
-			GradientAlphaKey[] array = new GradientAlphaKey[alphaKeys.Length];
+			GradientAlphaKey[] rescaledKeys = new GradientAlphaKey[alphaKeys.Length];
 			for (int i = 0; i < alphaKeys.Length; i++)
 			{
-				array[i] = new GradientAlphaKey(alphaKeys[i].alpha, Mathf.Lerp(minBound, maxBound, alphaKeys[i].time));
+				rescaledKeys[i] = new GradientAlphaKey(alphaKeys[i].alpha, Mathf.Lerp(minBound, maxBound, alphaKeys[i].time));
 			}
-			grad.SetKeys(grad.colorKeys, array);
+			grad.SetKeys(grad.colorKeys, rescaledKeys);
 		}
 
 		/// <summary>
@@ -32,8 +32,8 @@ namespace ValheimMod
 		{
 			GradientColorKey[] colorKeys = grad.colorKeys;
 			GradientAlphaKey[] alphaKeys = grad.alphaKeys;
-			List<GradientColorKey> list = new List<GradientColorKey>();
-			List<GradientAlphaKey> list2 = new List<GradientAlphaKey>();
+			List<GradientColorKey> colorKeyList = new List<GradientColorKey>();
+			List<GradientAlphaKey> alphaKeyList = new List<GradientAlphaKey>();
 			// With no material, Multiply is used.
 			StandardShaderUtils.ParticleColorMode particleColorMode = (mat != null) ? StandardShaderUtils.getColorMode(mat) : StandardShaderUtils.ParticleColorMode.Multiply;
 			foreach (GradientColorKey gradientColorKey in colorKeys)
@@ -58,118 +58,117 @@ namespace ValheimMod
 					color.g = 1f - (baseColor.g - color.g);
 					color.b = 1f - (baseColor.b - color.b);
 				}
-				list.Add(new GradientColorKey(color, gradientColorKey.time));
+				colorKeyList.Add(new GradientColorKey(color, gradientColorKey.time));
 			}
 			foreach (GradientAlphaKey gradientAlphaKey in alphaKeys)
 			{
-				list2.Add(new GradientAlphaKey(gradientAlphaKey.alpha * baseColor.a, gradientAlphaKey.time));
+				alphaKeyList.Add(new GradientAlphaKey(gradientAlphaKey.alpha * baseColor.a, gradientAlphaKey.time));
 			}
-			List<GradientAlphaKey> list3 = new List<GradientAlphaKey>();
-			float num = 0.0001f;
-			if (list.Count > 1)
+			List<GradientAlphaKey> maskAlphaKeys = new List<GradientAlphaKey>();
+			float splitGap = 0.0001f;
+			if (colorKeyList.Count > 1)
 			{
-				for (int j = 0; j < list.Count; j++)
+				for (int j = 0; j < colorKeyList.Count; j++)
 				{
-					GradientColorKey gradientColorKey2 = list[j];
+					GradientColorKey key = colorKeyList[j];
 					// A black key is given a neighbouring non-black colour and an alpha of 0, so
 					// it fades out instead of tinting toward black.
-					if (gradientColorKey2.color != Color.black)
+					if (key.color != Color.black)
 					{
-						list3.Add(new GradientAlphaKey(1f, gradientColorKey2.time));
+						maskAlphaKeys.Add(new GradientAlphaKey(1f, key.time));
 					}
 					else if (j == 0)
 					{
-						list.Remove(gradientColorKey2);
-						list.Insert(0, new GradientColorKey(GradientUtils.getNonblackAfter(list, gradientColorKey2.time).color, gradientColorKey2.time));
-						list3.Insert(0, new GradientAlphaKey(0f, gradientColorKey2.time));
+						colorKeyList.Remove(key);
+						colorKeyList.Insert(0, new GradientColorKey(GradientUtils.getNonblackAfter(colorKeyList, key.time).color, key.time));
+						maskAlphaKeys.Insert(0, new GradientAlphaKey(0f, key.time));
 					}
-					else if (j == list.Count - 1)
+					else if (j == colorKeyList.Count - 1)
 					{
-						list.Remove(gradientColorKey2);
-						list.Insert(j, new GradientColorKey(GradientUtils.getNonblackBefore(list, gradientColorKey2.time).color, gradientColorKey2.time));
-						list3.Add(new GradientAlphaKey(0f, gradientColorKey2.time));
+						colorKeyList.Remove(key);
+						colorKeyList.Insert(j, new GradientColorKey(GradientUtils.getNonblackBefore(colorKeyList, key.time).color, key.time));
+						maskAlphaKeys.Add(new GradientAlphaKey(0f, key.time));
 					}
 					else
 					{
-						list.Remove(gradientColorKey2);
+						colorKeyList.Remove(key);
 						// An inner black key is split into two keys 0.0001 apart, so the colours
 						// on each side meet with no blend through black.
-						GradientColorKey item = new GradientColorKey(GradientUtils.getNonblackBefore(list, gradientColorKey2.time).color, Mathf.Max(0f, gradientColorKey2.time - num));
-						GradientColorKey item2 = new GradientColorKey(GradientUtils.getNonblackAfter(list, gradientColorKey2.time).color, Mathf.Min(1f, gradientColorKey2.time + num));
-						list.Add(item);
-						list.Add(item2);
-						list3.Add(new GradientAlphaKey(0f, Mathf.Max(0f, gradientColorKey2.time - num)));
-						list3.Add(new GradientAlphaKey(0f, Mathf.Min(1f, gradientColorKey2.time + num)));
-						list.Sort((GradientColorKey x, GradientColorKey y) => x.time.CompareTo(y.time));
+						GradientColorKey keyBefore = new GradientColorKey(GradientUtils.getNonblackBefore(colorKeyList, key.time).color, Mathf.Max(0f, key.time - splitGap));
+						GradientColorKey keyAfter = new GradientColorKey(GradientUtils.getNonblackAfter(colorKeyList, key.time).color, Mathf.Min(1f, key.time + splitGap));
+						colorKeyList.Add(keyBefore);
+						colorKeyList.Add(keyAfter);
+						maskAlphaKeys.Add(new GradientAlphaKey(0f, Mathf.Max(0f, key.time - splitGap)));
+						maskAlphaKeys.Add(new GradientAlphaKey(0f, Mathf.Min(1f, key.time + splitGap)));
+						colorKeyList.Sort((GradientColorKey x, GradientColorKey y) => x.time.CompareTo(y.time));
 						// Skips the second inserted key so it is not processed again.
 						j++;
 					}
 				}
 			}
-			list2 = GradientUtils.combineAlphas(list2, list3);
-			list.Sort((GradientColorKey x, GradientColorKey y) => x.time.CompareTo(y.time));
-			list2.Sort((GradientAlphaKey x, GradientAlphaKey y) => x.time.CompareTo(y.time));
+			alphaKeyList = GradientUtils.combineAlphas(alphaKeyList, maskAlphaKeys);
+			colorKeyList.Sort((GradientColorKey x, GradientColorKey y) => x.time.CompareTo(y.time));
+			alphaKeyList.Sort((GradientAlphaKey x, GradientAlphaKey y) => x.time.CompareTo(y.time));
 			Gradient gradient = new Gradient();
-			gradient.SetKeys(list.ToArray(), list2.ToArray());
-			HashSet<float> hashSet = new HashSet<float>();
-			hashSet.Add(0f);
-			hashSet.Add(1f);
-			foreach (GradientColorKey gradientColorKey3 in list)
+			gradient.SetKeys(colorKeyList.ToArray(), alphaKeyList.ToArray());
+			HashSet<float> sampleTimeSet = new HashSet<float>();
+			sampleTimeSet.Add(0f);
+			sampleTimeSet.Add(1f);
+			foreach (GradientColorKey colorKey in colorKeyList)
 			{
-				hashSet.Add(gradientColorKey3.time);
+				sampleTimeSet.Add(colorKey.time);
 			}
-			foreach (GradientAlphaKey gradientAlphaKey2 in list2)
+			foreach (GradientAlphaKey alphaKey in alphaKeyList)
 			{
-				hashSet.Add(gradientAlphaKey2.time);
+				sampleTimeSet.Add(alphaKey.time);
 			}
-			List<float> list4 = new List<float>(hashSet);
-			list4.Sort();
-			List<GradientColorKey> list5 = new List<GradientColorKey>();
-			List<GradientAlphaKey> list6 = new List<GradientAlphaKey>();
-			foreach (float num2 in list4)
+			List<float> sampleTimes = new List<float>(sampleTimeSet);
+			sampleTimes.Sort();
+			List<GradientColorKey> normalizedColorKeys = new List<GradientColorKey>();
+			List<GradientAlphaKey> normalizedAlphaKeys = new List<GradientAlphaKey>();
+			foreach (float time in sampleTimes)
 			{
-				Color color2 = gradient.Evaluate(num2);
+				Color sample = gradient.Evaluate(time);
 				// Alpha is premultiplied into the colour, and the largest channel becomes the new
 				// alpha while the colour is scaled so that channel is 1. Example: (0.5,0.25,0) at
 				// alpha 0.8 gives alpha 0.4 and colour (1,0.5,0).
-				Color color3 = new Color(color2.r * color2.a, color2.g * color2.a, color2.b * color2.a);
-				float num3 = Mathf.Max(new float[]
+				Color premultiplied = new Color(sample.r * sample.a, sample.g * sample.a, sample.b * sample.a);
+				float maxChannel = Mathf.Max(new float[]
 				{
-					color3.r,
-					color3.g,
-					color3.b
+					premultiplied.r,
+					premultiplied.g,
+					premultiplied.b
 				});
-				float num4 = num3;
 				// When the premultiplied colour is black, the raw colour keeps its hue and the
 				// alpha becomes 0.
-				if (num4 == 0f)
+				if (maxChannel == 0f)
 				{
-					num3 = Mathf.Max(new float[]
+					maxChannel = Mathf.Max(new float[]
 					{
-						color2.r,
-						color2.g,
-						color2.b
+						sample.r,
+						sample.g,
+						sample.b
 					});
 					// A pure black sample keeps black, since there is no hue to scale up.
-					if (num3 == 0f)
+					if (maxChannel == 0f)
 					{
-						num3 = 1f;
+						maxChannel = 1f;
 					}
-					list5.Add(new GradientColorKey(new Color(color2.r / num3, color2.g / num3, color2.b / num3, 1f), num2));
-					list6.Add(new GradientAlphaKey(0f, num2));
+					normalizedColorKeys.Add(new GradientColorKey(new Color(sample.r / maxChannel, sample.g / maxChannel, sample.b / maxChannel, 1f), time));
+					normalizedAlphaKeys.Add(new GradientAlphaKey(0f, time));
 				}
 				else
 				{
-					Color color4 = new Color(color3.r / num4, color3.g / num4, color3.b / num4, 1f);
-					list5.Add(new GradientColorKey(color4, num2));
-					list6.Add(new GradientAlphaKey(num4, num2));
+					Color normalizedColor = new Color(premultiplied.r / maxChannel, premultiplied.g / maxChannel, premultiplied.b / maxChannel, 1f);
+					normalizedColorKeys.Add(new GradientColorKey(normalizedColor, time));
+					normalizedAlphaKeys.Add(new GradientAlphaKey(maxChannel, time));
 				}
 			}
 			// The tolerance is twice the split gap, so each pair of split keys is treated as close
 			// enough to merge.
-			GradientUtils.dedupeColorKeys(list5, num * 2f);
-			GradientUtils.dedupeAlphaKeys(list6, num * 2f);
-			gradient.SetKeys(list5.ToArray(), list6.ToArray());
+			GradientUtils.dedupeColorKeys(normalizedColorKeys, splitGap * 2f);
+			GradientUtils.dedupeAlphaKeys(normalizedAlphaKeys, splitGap * 2f);
+			gradient.SetKeys(normalizedColorKeys.ToArray(), normalizedAlphaKeys.ToArray());
 			return gradient;
 		}
 
@@ -181,41 +180,41 @@ namespace ValheimMod
 		{
 			a.Sort((GradientAlphaKey x, GradientAlphaKey y) => x.time.CompareTo(y.time));
 			b.Sort((GradientAlphaKey x, GradientAlphaKey y) => x.time.CompareTo(y.time));
-			Gradient gradient = new Gradient();
+			Gradient gradientA = new Gradient();
 			// The black colour keys are there only because SetKeys needs colour keys; only alpha
 			// is read back.
-			gradient.SetKeys(new GradientColorKey[]
+			gradientA.SetKeys(new GradientColorKey[]
 			{
 				new GradientColorKey(Color.black, 0f),
 				new GradientColorKey(Color.black, 1f)
 			}, a.ToArray());
-			Gradient gradient2 = new Gradient();
-			gradient2.SetKeys(new GradientColorKey[]
+			Gradient gradientB = new Gradient();
+			gradientB.SetKeys(new GradientColorKey[]
 			{
 				new GradientColorKey(Color.black, 0f),
 				new GradientColorKey(Color.black, 1f)
 			}, b.ToArray());
-			List<GradientAlphaKey> list = new List<GradientAlphaKey>();
-			foreach (GradientAlphaKey gradientAlphaKey in a)
+			List<GradientAlphaKey> combined = new List<GradientAlphaKey>();
+			foreach (GradientAlphaKey keyA in a)
 			{
-				float num = gradientAlphaKey.alpha * gradient2.Evaluate(gradientAlphaKey.time).a;
-				list.Add(new GradientAlphaKey(num, gradientAlphaKey.time));
+				float alpha = keyA.alpha * gradientB.Evaluate(keyA.time).a;
+				combined.Add(new GradientAlphaKey(alpha, keyA.time));
 			}
-			foreach (GradientAlphaKey gradientAlphaKey2 in b)
+			foreach (GradientAlphaKey keyB in b)
 			{
-				float num2 = gradientAlphaKey2.alpha * gradient.Evaluate(gradientAlphaKey2.time).a;
-				list.Add(new GradientAlphaKey(num2, gradientAlphaKey2.time));
+				float alpha = keyB.alpha * gradientA.Evaluate(keyB.time).a;
+				combined.Add(new GradientAlphaKey(alpha, keyB.time));
 			}
-			list.Sort((GradientAlphaKey x, GradientAlphaKey y) => x.time.CompareTo(y.time));
-			for (int i = 0; i < list.Count - 1; i++)
+			combined.Sort((GradientAlphaKey x, GradientAlphaKey y) => x.time.CompareTo(y.time));
+			for (int i = 0; i < combined.Count - 1; i++)
 			{
-				if (list[i].time == list[i + 1].time)
+				if (combined[i].time == combined[i + 1].time)
 				{
-					list.RemoveAt(i);
+					combined.RemoveAt(i);
 					i--;
 				}
 			}
-			return list;
+			return combined;
 		}
 
 		/// <summary>
@@ -272,8 +271,8 @@ namespace ValheimMod
 			{
 				// A middle key is dropped when linear interpolation between its neighbours comes
 				// within 0.04 of its alpha.
-				float a = Mathf.Lerp(keys[i - 1].alpha, keys[i + 1].alpha, Mathf.InverseLerp(keys[i - 1].time, keys[i + 1].time, keys[i].time));
-				if (Mathf.Abs(a - keys[i].alpha) < 0.04f)
+				float interpolated = Mathf.Lerp(keys[i - 1].alpha, keys[i + 1].alpha, Mathf.InverseLerp(keys[i - 1].time, keys[i + 1].time, keys[i].time));
+				if (Mathf.Abs(interpolated - keys[i].alpha) < 0.04f)
 				{
 					keys.RemoveAt(i);
 					i--;
@@ -301,7 +300,7 @@ namespace ValheimMod
 				{
 					result = colorKeys[i];
 				}
-				else if (!(colorKeys[i].color == Color.black))
+				else if (colorKeys[i].color != Color.black)
 				{
 					if (colorKeys[i].time >= time)
 					{
@@ -319,23 +318,23 @@ namespace ValheimMod
 		/// </summary>
 		private static GradientColorKey getNonblackAfter(List<GradientColorKey> colorKeys, float time)
 		{
-			GradientColorKey gradientColorKey = colorKeys.Last<GradientColorKey>();
+			GradientColorKey result = colorKeys.Last<GradientColorKey>();
 			for (int i = colorKeys.Count - 1; i >= 0; i--)
 			{
-				if (gradientColorKey.color == Color.black)
+				if (result.color == Color.black)
 				{
-					gradientColorKey = colorKeys[i];
+					result = colorKeys[i];
 				}
-				else if (!(colorKeys[i].color == Color.black))
+				else if (colorKeys[i].color != Color.black)
 				{
 					if (colorKeys[i].time <= time)
 					{
-						return gradientColorKey;
+						return result;
 					}
-					gradientColorKey = colorKeys[i];
+					result = colorKeys[i];
 				}
 			}
-			return gradientColorKey;
+			return result;
 		}
 	}
 }

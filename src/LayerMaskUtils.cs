@@ -31,13 +31,13 @@ namespace ValheimMod
 
 		public static int GetMask(params string[] layerNames)
 		{
-			int num = 0;
+			int mask = 0;
 			foreach (string name in layerNames)
 			{
-				int num2 = LayerMaskUtils.NameToLayer(name);
-				num |= 1 << num2;
+				int layer = LayerMaskUtils.NameToLayer(name);
+				mask |= 1 << layer;
 			}
-			return num;
+			return mask;
 		}
 
 		private static Dictionary<string, int> layerMap = new Dictionary<string, int>();

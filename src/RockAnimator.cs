@@ -86,14 +86,13 @@ namespace ValheimMod {
             // pushed by physics. It is removed when the rise ends.
             if (GetComponent<Rigidbody>() == null) {
                 addedBody = gameObject.AddComponent<Rigidbody>();
-                var body = GetComponent<Rigidbody>();
-                body.mass = 1f;
-                body.useGravity = false;
-                body.drag = 0f;
-                body.angularDrag = 0f;
-                body.isKinematic = true;
-                body.collisionDetectionMode = CollisionDetectionMode.Discrete;
-                body.constraints = RigidbodyConstraints.FreezeAll;
+                addedBody.mass = 1f;
+                addedBody.useGravity = false;
+                addedBody.drag = 0f;
+                addedBody.angularDrag = 0f;
+                addedBody.isKinematic = true;
+                addedBody.collisionDetectionMode = CollisionDetectionMode.Discrete;
+                addedBody.constraints = RigidbodyConstraints.FreezeAll;
             }
         }
 

@@ -143,14 +143,14 @@ namespace ValheimMod
             }
 
             //Deal pickaxe damage with a small radius, and blunt damage with a bit more radius
-            var dmg = new HitData.DamageTypes();
-            dmg.m_pickaxe = 100;
-            this.hitColliders(colliders, dmg);
-            var dmg2 = new HitData.DamageTypes();
-            dmg2.m_blunt = 10;
+            var pickaxeDamage = new HitData.DamageTypes();
+            pickaxeDamage.m_pickaxe = 100;
+            this.hitColliders(colliders, pickaxeDamage);
+            var bluntDamage = new HitData.DamageTypes();
+            bluntDamage.m_blunt = 10;
             // Blunt damage uses twice the radius, e.g. a radius of 3 gives a 6 m blunt sphere
             // around the 3 m pickaxe sphere.
-            this.hitColliders(Physics.OverlapSphere(transform.position, radius*2, layerMask), dmg2);
+            this.hitColliders(Physics.OverlapSphere(transform.position, radius*2, layerMask), bluntDamage);
             // Only reached once a pass finds no hulls, so one destroyer can run several hull
             // passes before it is removed.
             ZNetScene.instance.Destroy(this.gameObject);
@@ -281,7 +281,7 @@ namespace ValheimMod
                 if (component is Destructible)
                 {
                     Destructible destructible = (Destructible)component;
-                    ((Destructible)destructible).GetComponent<ZNetView>().ClaimOwnership();
+                    destructible.GetComponent<ZNetView>().ClaimOwnership();
                     // Clearing the spawn prefab means the second half and any drops it would
                     // create never appear.
                     destructible.m_spawnWhenDestroyed = null; //ensure second half to be destoryed does not spawn
@@ -380,8 +380,8 @@ namespace ValheimMod
             }
             else if (component is WearNTear)
             {
-                WearNTear character = (WearNTear)component;
-                damageResistances = character.m_damages;
+                WearNTear wearNTear = (WearNTear)component;
+                damageResistances = wearNTear.m_damages;
             }
 
             // Returns true when at least one nonzero damage type is not Immune on the target.

@@ -40,18 +40,18 @@ namespace ValheimMod
     /// Each entry pairs an existing game prefab name with the localization token used as the
     /// placeable piece's display name.
     /// </summary>
-    public static readonly List<global::ValheimMod.Setup.PlaceableBoulderConfig> BoulderConfigs = new List<global::ValheimMod.Setup.PlaceableBoulderConfig>
+    public static readonly List<PlaceableBoulderConfig> BoulderConfigs = new List<PlaceableBoulderConfig>
     {
-      new global::ValheimMod.Setup.PlaceableBoulderConfig("MountainGraveStone01", "$piece_runemagic_stone_waystone"),
-      new global::ValheimMod.Setup.PlaceableBoulderConfig("Rock_7", "$piece_runemagic_stone_menhir"),
-      new global::ValheimMod.Setup.PlaceableBoulderConfig("Rock_3", "$piece_runemagic_stone_boulder"),
-      new global::ValheimMod.Setup.PlaceableBoulderConfig("widestone", "$piece_runemagic_stone_capstone"),
-      new global::ValheimMod.Setup.PlaceableBoulderConfig("highstone", "$piece_runemagic_stone_monolith"),
-      new global::ValheimMod.Setup.PlaceableBoulderConfig("rock4_coast", "$piece_runemagic_stone_slab"),
-      new global::ValheimMod.Setup.PlaceableBoulderConfig("rock2_mountain", "$piece_runemagic_stone_tor"),
-      new global::ValheimMod.Setup.PlaceableBoulderConfig("rock1_mountain", "$piece_runemagic_stone_batholith"),
-      new global::ValheimMod.Setup.PlaceableBoulderConfig("rock3_mountain", "$piece_runemagic_stone_arete"),
-      new global::ValheimMod.Setup.PlaceableBoulderConfig("HeathRockPillar", "$piece_runemagic_stone_megalith"),
+      new PlaceableBoulderConfig("MountainGraveStone01", "$piece_runemagic_stone_waystone"),
+      new PlaceableBoulderConfig("Rock_7", "$piece_runemagic_stone_menhir"),
+      new PlaceableBoulderConfig("Rock_3", "$piece_runemagic_stone_boulder"),
+      new PlaceableBoulderConfig("widestone", "$piece_runemagic_stone_capstone"),
+      new PlaceableBoulderConfig("highstone", "$piece_runemagic_stone_monolith"),
+      new PlaceableBoulderConfig("rock4_coast", "$piece_runemagic_stone_slab"),
+      new PlaceableBoulderConfig("rock2_mountain", "$piece_runemagic_stone_tor"),
+      new PlaceableBoulderConfig("rock1_mountain", "$piece_runemagic_stone_batholith"),
+      new PlaceableBoulderConfig("rock3_mountain", "$piece_runemagic_stone_arete"),
+      new PlaceableBoulderConfig("HeathRockPillar", "$piece_runemagic_stone_megalith"),
     };
 
     public static readonly List<string> standingStoneNames = new List<string>()
@@ -177,7 +177,7 @@ namespace ValheimMod
       var standingStonePrefab = CustomContentSetupHandler.RegisterPrefab("runemagic_StandingStone");
 
       CustomContentSetupHandler.RegisterRecipe(new ItemRecipeConfig("RuneFocus", "piece_workbench", new Dictionary<string, int>(){{"Ruby", 6}, {"Stone", 1}}));
-      CustomContentSetupHandler.RegisterRecipe(new global::ValheimMod.Setup.PieceRecipeConfig(standingStonePrefab, "Hammer", new Dictionary<string, int>(){{"Stone", 8}}, "piece_stonecutter"));
+      CustomContentSetupHandler.RegisterRecipe(new PieceRecipeConfig(standingStonePrefab, "Hammer", new Dictionary<string, int>(){{"Stone", 8}}, "piece_stonecutter"));
 
       SE_WaterWalking.SetupIcebergs();
       
