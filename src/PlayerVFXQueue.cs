@@ -97,7 +97,7 @@ namespace ValheimMod {
                     nview.GetZDO().Set(PLAYER_EYE_GLOW_ENABLED_KEY, true);
                     nview.GetZDO().Set(PLAYER_EYE_GLOW_COLOR_KEY, (highestPriorityVFX.vfx as PlayerEyeVFX).color);
                 }
-            } else if ((int)type == (int)VFXType.Eyes) {
+            } else if (type == VFXType.Eyes) {
                 nview.GetZDO().Set(PLAYER_EYE_GLOW_ENABLED_KEY, false);
             }
         }

@@ -93,18 +93,17 @@ namespace ValheimMod {
         }
 
         private bool isFar(float x, float y) {
-            // Despite their names, row comes from x and col from y.
-            int row = (int)(x / cellSize);
-            int col = (int)(y / cellSize);
+            int cellX = (int)(x / cellSize);
+            int cellY = (int)(y / cellSize);
 
             // A 5×5 block of cells is searched, which covers every cell within distance r.
-            int startColumn = Math.Max(row - 2, 0);      // 2 = top, 3 = bottom
-            int endColumn = Math.Min(row + 3, gridWidth);
-            int startRow = Math.Max(col - 2, 0);
-            int endRow = Math.Min(col + 3, gridHeight);
+            int startColumn = Math.Max(cellX - 2, 0);      // 2 = top, 3 = bottom
+            int endColumn = Math.Min(cellX + 3, gridWidth);
+            int startRow = Math.Max(cellY - 2, 0);
+            int endRow = Math.Min(cellY + 3, gridHeight);
 
-            for (int gridUppercaseY = startRow; gridUppercaseY < endRow; gridUppercaseY++) {
-                int gridRow = gridUppercaseY * gridWidth;
+            for (int gridY = startRow; gridY < endRow; gridY++) {
+                int gridRow = gridY * gridWidth;
                 for (int gridX = startColumn; gridX < endColumn; gridX++) {
                     var sample = grid[gridRow + gridX];
                     float dx = sample.x - x;

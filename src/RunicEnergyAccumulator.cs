@@ -315,9 +315,9 @@ namespace ValheimMod
             {
                 // Try to get a new one
                 string potentialRuneUnlock = UnlockManager.getNewRuneUnlock(player, this);
-                // The sentinel "runemagic_NoValidUnlock" means there is nothing to unlock, so the
+                // The sentinel NO_VALID_RUNE_UNLOCK means there is nothing to unlock, so the
                 // stone's stored value stays as it is.
-                if (potentialRuneUnlock == "runemagic_NoValidUnlock")
+                if (potentialRuneUnlock == UnlockManager.NO_VALID_RUNE_UNLOCK)
                 {
                     return;
                 }
@@ -335,7 +335,7 @@ namespace ValheimMod
                 // Rune is unrecognized
                 Debug.Log($"Rune {curRune} is unrecognized, getting new rune unlock");
                 curRune = UnlockManager.getNewRuneUnlock(player, this);
-                if (curRune == "runemagic_NoValidUnlock")
+                if (curRune == UnlockManager.NO_VALID_RUNE_UNLOCK)
                 {
                     return;
                 }
@@ -352,7 +352,7 @@ namespace ValheimMod
                 // Rune has been disabled
                 Debug.Log($"Rune {curRune} is disabled, getting new rune unlock");
                 curRune = UnlockManager.getNewRuneUnlock(player, this);
-                if (curRune == "runemagic_NoValidUnlock")
+                if (curRune == UnlockManager.NO_VALID_RUNE_UNLOCK)
                 {
                     return;
                 }
@@ -420,8 +420,8 @@ namespace ValheimMod
 
             // Poisson distribution over square area - poisson uses REJECTION algorithm to determine
             // number of points. count = upper limit! Not guaranteed.
-            PoissonDiscSampler rand = new PoissonDiscSampler(radius * 2, radius * 2, bounds, count); // area size
-            List<Vector2> localPoints = rand.getSamples();
+            PoissonDiscSampler sampler = new PoissonDiscSampler(radius * 2, radius * 2, bounds, count); // area size
+            List<Vector2> localPoints = sampler.getSamples();
             List<Vector3> worldPoints = new List<Vector3>();
 
             for (int i = 0; i < localPoints.Count; i++)

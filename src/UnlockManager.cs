@@ -248,8 +248,8 @@ namespace ValheimMod {
             }
             // The known recipe list is refreshed on both paths so build menus match
             // m_knownMaterial.
-            MethodInfo updateKnownRecipsList = player.GetType().GetMethod("UpdateKnownRecipesList", BindingFlags.NonPublic | BindingFlags.Instance);
-            updateKnownRecipsList.Invoke(player, null);
+            MethodInfo updateKnownRecipesList = player.GetType().GetMethod("UpdateKnownRecipesList", BindingFlags.NonPublic | BindingFlags.Instance);
+            updateKnownRecipesList.Invoke(player, null);
         }
 
         // Locks a rune in the player knownMaterial if it has already been discovered
@@ -260,8 +260,8 @@ namespace ValheimMod {
             if (m_knownMaterial.Contains(name))
             {
                 m_knownMaterial.Remove(name);
-                MethodInfo updateKnownRecipsList = player.GetType().GetMethod("UpdateKnownRecipesList", BindingFlags.NonPublic | BindingFlags.Instance);
-                updateKnownRecipsList.Invoke(player, null);
+                MethodInfo updateKnownRecipesList = player.GetType().GetMethod("UpdateKnownRecipesList", BindingFlags.NonPublic | BindingFlags.Instance);
+                updateKnownRecipesList.Invoke(player, null);
             }
         }
 
