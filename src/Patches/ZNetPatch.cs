@@ -32,8 +32,8 @@ namespace ValheimMod.Patches
         private static void VersionCheck(ZRpc rpc, ZPackage zPackage)
         {
             string hostVersion = zPackage.ReadString();
-            Debug.Log("RuneMagic version check: theirs " + hostVersion + "  mine " + extractMajorMinor("1.1.22"));
-            if (!hostVersion.Equals(extractMajorMinor("1.1.22")))
+            Debug.Log("RuneMagic version check: theirs " + hostVersion + "  mine " + extractMajorMinor(ValheimMod.VERSION));
+            if (!hostVersion.Equals(extractMajorMinor(ValheimMod.VERSION)))
             {
                 Debug.Log("Version mismatch found");
                 if (ZNet.instance.IsServer()) {
@@ -41,7 +41,7 @@ namespace ValheimMod.Patches
                 }
                 else
                 {
-                    failLogin("Invalid version for mod RuneMagic: local version " + extractMajorMinor("1.1.22") + ", server version " + hostVersion);
+                    failLogin("Invalid version for mod RuneMagic: local version " + extractMajorMinor(ValheimMod.VERSION) + ", server version " + hostVersion);
                 }
             }
             else
@@ -135,7 +135,7 @@ namespace ValheimMod.Patches
                     // Version check goes out immediately - the server will validate it when
                     // RPC_PeerInfo is called.
                     var pkg = new ZPackage();
-                    pkg.Write(extractMajorMinor("1.1.22"));
+                    pkg.Write(extractMajorMinor(ValheimMod.VERSION));
                     peer.m_rpc.Invoke("oblatix.RuneMagicVersionCheck", new object[] { pkg });
                     if (___m_isServer)   // server also registers for additional RPCs that only it will recieve
                     {
