@@ -46,7 +46,7 @@ namespace ValheimMod.Patches
             {
                 Image image = elementRoot.transform.Find("res_icon").GetComponent<Image>();
                 TMP_Text name = elementRoot.transform.Find("res_name").GetComponent<TMP_Text>();
-                TMP_Text text = elementRoot.transform.Find("res_amount").GetComponent<TMP_Text>();
+                TMP_Text amountText = elementRoot.transform.Find("res_amount").GetComponent<TMP_Text>();
                 UITooltip tooltip = elementRoot.GetComponent<UITooltip>();
 
                 // Also grab the base font size, because we will want this to persist
@@ -57,7 +57,7 @@ namespace ValheimMod.Patches
 
                 image.gameObject.SetActive(true);
                 name.gameObject.SetActive(true);
-                text.gameObject.SetActive(true);
+                amountText.gameObject.SetActive(true);
 
                 image.sprite = AssetLoader.GetSpriteFromAssetBundle("RunicEnergySprite.png");
                 image.color = Color.white;
@@ -66,11 +66,11 @@ namespace ValheimMod.Patches
                 name.text = "Runic Energy";
 
                 // Floored so the display never overstates, e.g. 4.9 available shows as 4.
-                int num = Mathf.FloorToInt(PlayerPatch.getAvailableEnergy(player));
-                text.fontSizeMin = 5;
-                text.fontSizeMax = HudPatch.baseFontSize;
-                text.enableAutoSizing = true;
-                text.enableWordWrapping = false;
+                int availableEnergy = Mathf.FloorToInt(PlayerPatch.getAvailableEnergy(player));
+                amountText.fontSizeMin = 5;
+                amountText.fontSizeMax = HudPatch.baseFontSize;
+                amountText.enableAutoSizing = true;
+                amountText.enableWordWrapping = false;
 
                 // Show for runestones (which cost energy over time) the amount in /sec.  Also, wrap
                 // the color red in a period so it flashes on and off.
@@ -90,23 +90,23 @@ namespace ValheimMod.Patches
                     }
 
 
-                    text.text = amount.ToString(numberFormat) + "/" + timeReference;
+                    amountText.text = amount.ToString(numberFormat) + "/" + timeReference;
                 }
                 else
                 {
                     // One-off costs are rounded up, e.g. 2.3 is shown and compared as 3.
                     amount = Mathf.CeilToInt(amount);
-                    text.text = string.Format("{0}/{1}", (object)num, (object)amount);
+                    amountText.text = string.Format("{0}/{1}", availableEnergy, amount);
                 }
 
                 // For over-time costs, the per-second or per-minute rate is compared against
                 // stored energy. The sine switches sign about every 0.31 s, so the text blinks.
-                if (num < amount)
+                if (availableEnergy < amount)
                 {
-                    text.color = Mathf.Sin(Time.time * 10f) > 0.0 ? Color.red : Color.white;
+                    amountText.color = Mathf.Sin(Time.time * 10f) > 0.0 ? Color.red : Color.white;
                 } else
                 {
-                    text.color = Color.white;
+                    amountText.color = Color.white;
                 }
                 return true;
             } 

@@ -69,8 +69,8 @@ namespace ValheimMod.Patches
                 // The timer is saved here and restored in Postfix, so only this EquipItem call
                 // sees the forced value.
                 __state = ___m_swimTimer;
-                var quipItemIsRuneFocus = item != null && ValheimMod.isRuneFocus(item);
-                if (__instance.IsPlayer() && quipItemIsRuneFocus && ConfigLoader.getBool("RuneFocusEquippableInWater"))
+                var equipItemIsRuneFocus = item != null && ValheimMod.isRuneFocus(item);
+                if (__instance.IsPlayer() && equipItemIsRuneFocus && ConfigLoader.getBool("RuneFocusEquippableInWater"))
                 { // Immediately complete the swim time if the item is valid to be equipped, to circumvent EquipItem
                   // functionality for swimming.
                     ___m_swimTimer = 100;

@@ -17,9 +17,9 @@ namespace ValheimMod.Patches
             static void Postfix(Piece __instance, bool enabled)
             {
                 var runeProjectors = __instance.gameObject.GetComponentsInChildren<RuneProjector>();
-                foreach (var v in runeProjectors)
+                foreach (var runeProjector in runeProjectors)
                 {
-                    v.setInvalidPlacementHeightlight(enabled);
+                    runeProjector.setInvalidPlacementHeightlight(enabled);
                 }
             }
         }

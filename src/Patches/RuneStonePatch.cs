@@ -78,12 +78,12 @@ namespace ValheimMod.Patches
                 {
                     // Expects the stone to sit two levels below an object with a "Dragonlocation"
                     // child; a different hierarchy throws here.
-                    Transform zthing = stone.gameObject.transform.parent.parent;
-                    Transform oldDragon = zthing.Find("Dragonlocation");
-                    MeshRenderer component = oldDragon.GetComponentInChildren<MeshRenderer>();
-                    if(component != null && component.sharedMaterial != null && component.sharedMaterial.mainTexture != null)
+                    Transform grandparent = stone.gameObject.transform.parent.parent;
+                    Transform oldDragon = grandparent.Find("Dragonlocation");
+                    MeshRenderer dragonRenderer = oldDragon.GetComponentInChildren<MeshRenderer>();
+                    if(dragonRenderer != null && dragonRenderer.sharedMaterial != null && dragonRenderer.sharedMaterial.mainTexture != null)
                     {
-                        Texture2D tex = (Texture2D)component.sharedMaterial.mainTexture;
+                        Texture2D tex = (Texture2D)dragonRenderer.sharedMaterial.mainTexture;
                         // The edited copy is assigned to the shared material, so every renderer
                         // using that material shows the grey texture.
                         Texture2D newTex = ColorUtils.duplicateTexture(tex);
@@ -108,7 +108,7 @@ namespace ValheimMod.Patches
                         // readable, so a later call on this same stone recopies the already grey
                         // material texture.
                         newTex.Apply(true, true);
-                        component.sharedMaterial.mainTexture = newTex;
+                        dragonRenderer.sharedMaterial.mainTexture = newTex;
                     }
                 }
 

@@ -124,8 +124,7 @@ namespace ValheimMod.Patches
                             // FindObjectsOfTypeAll also returns inactive objects, so disabled
                             // runes nearby are removed too.
                             var monos = Resources.FindObjectsOfTypeAll(monoType);
-                            foreach(var objectInstance in monos) {
-                                var monoInstance = (MonoBehaviour) objectInstance;
+                            foreach(MonoBehaviour monoInstance in monos) {
                                 // Only runes within 7 units horizontally of the player are
                                 // destroyed.
                                 if(Utils.DistanceXZ(monoInstance.gameObject.transform.position, Player.m_localPlayer.transform.position) < 7) {

@@ -21,8 +21,8 @@ namespace ValheimMod.Patches
             /// </summary>
             static bool Prefix(WearNTear __instance, out ParentChild[] __state)
             {
-                Collider[] array = __instance.GetComponentsInChildren<Collider>(true);
-                Collider[] colliders = System.Array.FindAll(array, (Collider c) => c.name.Contains("_WearNTearIgnore"));
+                Collider[] allColliders = __instance.GetComponentsInChildren<Collider>(true);
+                Collider[] colliders = System.Array.FindAll(allColliders, (Collider c) => c.name.Contains("_WearNTearIgnore"));
 
                 __state = new ParentChild[colliders.Length];
 
@@ -71,15 +71,15 @@ namespace ValheimMod.Patches
             static void Postfix(WearNTear __instance)
             {
                 if (__instance == null) return;
-                Piece p = __instance.gameObject.GetComponent<Piece>();
+                Piece piece = __instance.gameObject.GetComponent<Piece>();
                 // Only Piece objects carry an energy cost, so anything else is skipped.
-                if (p == null)
+                if (piece == null)
                 {
                     Debug.Log(__instance.gameObject.name + " is not a piece, skipping");
                     return;  // Not relevant to pieces (gravestones?)
                 }
 
-                float energyCost = RunemagicPieceConfig.getEnergyCost(p);
+                float energyCost = RunemagicPieceConfig.getEnergyCost(piece);
                 if (energyCost > 0) {
                     Debug.Log(String.Format("Refunding {0} energy", energyCost));
                     // Search inventory for a non-full runestone

@@ -18,10 +18,10 @@ namespace ValheimMod.Patches
                 }
 
                 // Inactive children are not included.
-                var tableInitializers = __instance.GetComponentsInChildren<ZNetViewHook>();
-                foreach (var v in tableInitializers)
+                var hooks = __instance.GetComponentsInChildren<ZNetViewHook>();
+                foreach (var hook in hooks)
                 {
-                    v.PostZNetViewAwake(__instance);
+                    hook.PostZNetViewAwake(__instance);
                 }
             }
         }
