@@ -248,7 +248,7 @@ namespace ValheimMod.ScriptableObjects
             MeshFilter[] trophyMeshes = trophy.GetComponentsInChildren<MeshFilter>();
             Vector3 up = Quaternion.Euler(ConfigLoader.getFloat("AlertnessIndicatorAngle"), 0, 0) * Vector3.up;
             var hit = MathUtils.findRayMeshIntersection(new Ray(trophy.transform.position + (up * 20), -up), trophyMeshes);
-            bool anyUnreadable = false;
+            bool anyReadable = false;
 
             float max = trophy.transform.position.y;
             float min = trophy.transform.position.y;
@@ -258,7 +258,7 @@ namespace ValheimMod.ScriptableObjects
 
                 if (trophyMesh.isReadable)
                 {
-                    anyUnreadable = true;
+                    anyReadable = true;
                     Vector3[] vertices = trophyMesh.vertices;
                     foreach (Vector3 v in vertices)
                     {
@@ -275,7 +275,7 @@ namespace ValheimMod.ScriptableObjects
                 }
             }
 
-            if (!anyUnreadable)
+            if (!anyReadable)
             {
                 return 1;
             }

@@ -39,8 +39,8 @@ namespace ValheimMod.ScriptableObjects
             // Energy is only charged while at least one ice piece of this player is still active.
             if (!GracePeriodManager.inGracePeriod()
                 && IceTimedDestruction.anyInstancesActiveForPlayer((Player) m_character)) {
-                float dtCost = ConfigLoader.getFloat("energyCost_runemagic_passive_WaterWalking");
-                PlayerPatch.ExpendEnergy((Player) m_character, dt * dtCost);
+                float costPerSecond = ConfigLoader.getFloat("energyCost_runemagic_passive_WaterWalking");
+                PlayerPatch.ExpendEnergy((Player) m_character, dt * costPerSecond);
             }
 
             var thisCell = getCell(m_character.GetCenterPoint());
@@ -76,7 +76,7 @@ namespace ValheimMod.ScriptableObjects
                         var spawnPosition = new Vector3(icebergCenter.x, heightForSpawningCloser, icebergCenter.z);
 
                         var iceberg = ZNetScene.instance.GetPrefab("iceberg" + i);
-                        var instance = GameObject.Instantiate(
+                        GameObject.Instantiate(
                             iceberg,
                             spawnPosition,
                             Quaternion.identity
@@ -135,7 +135,7 @@ namespace ValheimMod.ScriptableObjects
                 }
                 // The average of the vertices is used as the centre; the mesh is then shifted so
                 // that centre sits at the prefab's origin.
-                center /= (float) mesh.vertexCount;
+                center /= mesh.vertexCount;
 
                 icebergCenters.Add(center);
                 container.GetComponentInChildren<MeshFilter>().transform.position = -center;
