@@ -73,8 +73,7 @@ namespace ValheimMod.Setup
 
             foreach (string filename in filenames)
             {
-                String[] confLines;
-                confLines = File.ReadAllLines(ConfigPath + filename);
+                string[] confLines = File.ReadAllLines(ConfigPath + filename);
                 mergeDictionaries(configLines, parseConfig(confLines));
             }
 
@@ -292,8 +291,8 @@ namespace ValheimMod.Setup
             for (int i = 0; i < size; i++)
             {
                 string key = package.ReadString();
-                string val = package.ReadString();
-                serverConfig[key] = val;
+                string value = package.ReadString();
+                serverConfig[key] = value;
             }
 
             mergeServerConfig();
