@@ -3,13 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using TMPro;
-using BepInEx.Configuration;
-using GUIFramework;
-using HarmonyLib;
-using UnityEngine.Rendering;
-using static global::ValheimMod.Monobehaviours.InProgress.FastRestorationRune;
-using static global::ValheimMod.Monobehaviours.RuneProjector;
 
 namespace ValheimMod.External
 {
