@@ -26,7 +26,6 @@ namespace ValheimMod.Monobehaviours
 	            }
 			}
 
-			HashSet<Vector2> hash = new HashSet<Vector2>(points);
 			// Draws every vertex, duplicates included.
 			foreach (Vector2 point in points)
 	        {

@@ -224,10 +224,10 @@ namespace ValheimMod.Monobehaviours
             else
             {
                 //Non owners communicate via ZDO, just load the terrain and orient the runes
-                effectRadius = (float)view.GetZDO().GetFloat(BASE_RADIUS_KEY, 0);
+                effectRadius = view.GetZDO().GetFloat(BASE_RADIUS_KEY, 0);
                 // Non-owners take the radius and the wave distance from the ZDO. Both are 0 until
                 // the owner has written them.
-                alteration.currentDistance = (float)view.GetZDO().GetFloat(EFFECT_DISTANCE_KEY, 0);
+                alteration.currentDistance = view.GetZDO().GetFloat(EFFECT_DISTANCE_KEY, 0);
 
                 hmaps = new List<Heightmap>();
                 Heightmap.FindHeightmap(transform.position, effectRadius + alteration.effectWidth, hmaps);
@@ -265,7 +265,7 @@ namespace ValheimMod.Monobehaviours
             }
             else
             {
-                alteration.currentDistance = (float)nview.GetZDO().GetFloat(EFFECT_DISTANCE_KEY, 0);
+                alteration.currentDistance = nview.GetZDO().GetFloat(EFFECT_DISTANCE_KEY, 0);
             }
 
             //Update columns

@@ -173,14 +173,14 @@ namespace ValheimMod.Monobehaviours
             if (collision.gameObject.layer == LayerMask.NameToLayer("terrain") || collision.gameObject.layer == LayerMask.NameToLayer("static_solid"))
             {
                 // Settling on terrain or static geometry removes the floating physics.
-                UnityEngine.Object.Destroy((UnityEngine.Object)base.GetComponent<Rigidbody>());
-                UnityEngine.Object.Destroy((UnityEngine.Object)base.GetComponent<Floating>());
+                UnityEngine.Object.Destroy(base.GetComponent<Rigidbody>());
+                UnityEngine.Object.Destroy(base.GetComponent<Floating>());
             }
             //Dependent on impulse amount
             else if (collision.impulse.magnitude > ConfigLoader.getFloat("iceImpulseMax"))
             {
-                UnityEngine.Object.Destroy((UnityEngine.Object)base.GetComponent<Rigidbody>());
-                UnityEngine.Object.Destroy((UnityEngine.Object)base.GetComponent<Floating>());
+                UnityEngine.Object.Destroy(base.GetComponent<Rigidbody>());
+                UnityEngine.Object.Destroy(base.GetComponent<Floating>());
             }
         }
 
@@ -192,7 +192,7 @@ namespace ValheimMod.Monobehaviours
             }
             else
             {
-                UnityEngine.Object.Destroy((UnityEngine.Object)gameObject);
+                UnityEngine.Object.Destroy(gameObject);
             }
         }
 

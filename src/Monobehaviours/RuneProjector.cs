@@ -221,8 +221,7 @@ namespace ValheimMod.Monobehaviours
             }
 
             //the *green wireframe outline when there are no blocking colliders near it.
-            object instanceValue = Traverse.Create(player).Field("m_placementMarkerInstance").GetValue();
-            GameObject placementMarkerInstance = instanceValue as GameObject;
+            GameObject placementMarkerInstance = Traverse.Create(player).Field("m_placementMarkerInstance").GetValue() as GameObject;
             if (placementMarkerInstance != null)
             {
                 placementMarkerInstance.SetActive(false);
