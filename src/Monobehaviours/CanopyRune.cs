@@ -98,10 +98,10 @@ namespace ValheimMod.Monobehaviours
             {
 				// In free-fly the camera position stands in for the player.
 				Vector3 ourPosition = GameCamera.InFreeFly() ? Utils.GetMainCamera().transform.position : Player.m_localPlayer.transform.position;
-				float magnitudeSqr = Utils.DistanceXZ(transform.position, ourPosition);
+				float distance = Utils.DistanceXZ(transform.position, ourPosition);
 				// Shell snow plays only within the configured range beyond the dome edge. Radius
 				// 10 and range 40 gives 50.
-				if (magnitudeSqr < ConfigLoader.getFloat("CanopyRune-weatherParticleActiveRange") + effectRadius)
+				if (distance < ConfigLoader.getFloat("CanopyRune-weatherParticleActiveRange") + effectRadius)
 				{
 					setParticlesActive(true);
 				}
@@ -115,11 +115,11 @@ namespace ValheimMod.Monobehaviours
 
 			Profiler.start("CanopyRune_particleDelete");
 			var currentEnv = EnvMan.instance.GetCurrentEnvironment();
-			foreach (var particles in currentEnv.m_psystems)
+			foreach (var particleHolder in currentEnv.m_psystems)
             {
-				if (CanopyRune.relevantEnvSetupParticleHolders.Contains(particles.name))
+				if (CanopyRune.relevantEnvSetupParticleHolders.Contains(particleHolder.name))
                 {
-					ParticleSystem[] particleSystems = particles.GetComponentsInChildren<ParticleSystem>();
+					ParticleSystem[] particleSystems = particleHolder.GetComponentsInChildren<ParticleSystem>();
 					foreach (ParticleSystem particleSystem in particleSystems)
 					{
 						// zinder is always culled. The other systems are culled only while the
@@ -132,15 +132,15 @@ namespace ValheimMod.Monobehaviours
 							{
 								CanopyRune.particles = new ParticleSystem.Particle[particleSystem.particleCount];
 							}
-							int num = particleSystem.GetParticles(CanopyRune.particles);
-							for (int i = 0; i < num; i++)
+							int count = particleSystem.GetParticles(CanopyRune.particles);
+							for (int i = 0; i < count; i++)
 							{
 								if (isPointInRange(CanopyRune.particles[i].position, CanopyRune.particles[i].startSize / 2f))
 								{
 									CanopyRune.particles[i].remainingLifetime = 0f;
 								}
 							}
-							particleSystem.SetParticles(CanopyRune.particles, num);
+							particleSystem.SetParticles(CanopyRune.particles, count);
 						}
 					}
 				}
@@ -212,9 +212,9 @@ namespace ValheimMod.Monobehaviours
 			{
 				return true;
 			}
-			foreach (var particles in environment.m_psystems)
+			foreach (var particleHolder in environment.m_psystems)
 			{
-				if (particles != null && relevantEnvSetupParticleHolders.Contains(particles.name))
+				if (particleHolder != null && relevantEnvSetupParticleHolders.Contains(particleHolder.name))
 				{
 					return true;
 				}
@@ -287,14 +287,14 @@ namespace ValheimMod.Monobehaviours
 			envGO.transform.parent = this.envParticlesHolder.transform;
 			envGO.transform.localPosition = new Vector3(0f, 0f, 0f);
 			
-			foreach (var particles in env.m_psystems)
+			foreach (var particleHolder in env.m_psystems)
 			{
-				if (particles == null) continue;
-				if (relevantEnvSetups.Contains(particles.name))
+				if (particleHolder == null) continue;
+				if (relevantEnvSetups.Contains(particleHolder.name))
 				{
 					// Cloned without keeping world position, then given the source's local offset.
-					GameObject clone = GameObject.Instantiate(particles, envGO.transform, false);
-					clone.transform.localPosition = particles.transform.localPosition;
+					GameObject clone = GameObject.Instantiate(particleHolder, envGO.transform, false);
+					clone.transform.localPosition = particleHolder.transform.localPosition;
 
 					ParticleSystem[] particleSystems = clone.GetComponentsInChildren<ParticleSystem>(true);
 					foreach (ParticleSystem particleSystem in particleSystems)

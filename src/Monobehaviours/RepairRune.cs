@@ -55,15 +55,15 @@ namespace ValheimMod.Monobehaviours
 
             foreach(var pair in particleSystems)
             {
-                foreach(var owner in pair.Value)
+                foreach(var particleObject in pair.Value)
                 {
-                    if(owner != null)
+                    if(particleObject != null)
                     {
-                        owner.GetComponent<ParticleSystem>().Stop();
+                        particleObject.GetComponent<ParticleSystem>().Stop();
                     }
                     // The particle objects are stopped first, then left 10 seconds so live
                     // particles fade out instead of vanishing.
-                    Destroy(owner, 10);
+                    Destroy(particleObject, 10);
                 }
             }
         }
@@ -203,13 +203,13 @@ namespace ValheimMod.Monobehaviours
             {
                 return false;
             }
-            foreach(var owner in this.particleSystems[wear])
+            foreach(var particleObject in this.particleSystems[wear])
             {
-                if(owner != null)
+                if(particleObject != null)
                 {
-                    owner.GetComponent<ParticleSystem>().Stop();
+                    particleObject.GetComponent<ParticleSystem>().Stop();
                 }
-                Destroy(owner, 10);
+                Destroy(particleObject, 10);
             }
             this.particleSystems.Remove(wear);
 

@@ -215,17 +215,17 @@ namespace ValheimMod.Monobehaviours
             // grid of (m_width + 1) squared vertices.
             float vertDist = radius / heightmap.m_scale;
             int ceilVertDist = Mathf.CeilToInt(vertDist);
-            int archWidth = heightmap.m_width + 1;
+            int indexWidth = heightmap.m_width + 1;
             Vector2 runeVertCoord = new Vector2(runeX, runeZ);
 
             bool valuesChanged = false;
-            for(int i=Math.Max(runeZ - ceilVertDist,0); i<Math.Min(runeZ + (ceilVertDist + 1),archWidth); i++)
+            for(int i=Math.Max(runeZ - ceilVertDist,0); i<Math.Min(runeZ + (ceilVertDist + 1),indexWidth); i++)
             {
-                for(int j=Math.Max(runeX - ceilVertDist,0); j<Math.Min(runeX + (ceilVertDist + 1),archWidth); j++)
+                for(int j=Math.Max(runeX - ceilVertDist,0); j<Math.Min(runeX + (ceilVertDist + 1),indexWidth); j++)
                 {
                     if (Vector2.Distance(runeVertCoord, new Vector2(j, i)) <= vertDist)
                     {
-                        int ind = i * archWidth + j;
+                        int ind = i * indexWidth + j;
                         terrainHolder.smoothDeltas[comp][ind] = adjustToward(terrainHolder.smoothDeltas[comp][ind], 0, deltaTime);
                         terrainHolder.levelDeltas[comp][ind] = adjustToward(terrainHolder.levelDeltas[comp][ind], 0, deltaTime);
                         // A vertex counts as unmodified only when both deltas are exactly zero,

@@ -327,8 +327,8 @@ namespace ValheimMod.Monobehaviours
             {
                 // Compares against the localized text of the same key. A 0.01 s fade that ignores
                 // time scale hides our stale message almost at once.
-                string placeSign = Localization.instance.Localize(message);
-                if (MessageHud.instance.m_messageText.text == placeSign)
+                string localizedMessage = Localization.instance.Localize(message);
+                if (MessageHud.instance.m_messageText.text == localizedMessage)
                 {
                     MessageHud.instance.m_messageText.CrossFadeAlpha(0, 0.01f, true);
                 }

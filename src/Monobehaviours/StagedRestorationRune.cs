@@ -206,7 +206,7 @@ namespace ValheimMod.Monobehaviours
             heightmap.WorldToVertex(runePos, out int runeX, out int runeZ);
             float vertDist = effectRadius / heightmap.m_scale;
             int ceilVertDist = Mathf.CeilToInt(vertDist);
-            int archWidth = heightmap.m_width + 1;
+            int indexWidth = heightmap.m_width + 1;
             Vector2 runeVertCoord = new Vector2(runeX, runeZ);
 
             bool valuesChanged = false;
@@ -219,12 +219,12 @@ namespace ValheimMod.Monobehaviours
                     if (Vector2.Distance(runeVertCoord, new Vector2(j, i)) > vertDist || 
                         j < 0 || 
                         i < 0 || 
-                        j >= archWidth || 
-                        i >= archWidth)
+                        j >= indexWidth || 
+                        i >= indexWidth)
                     {
                         continue;
                     }
-                    int ind = i * archWidth + j;
+                    int ind = i * indexWidth + j;
                     smoothDeltas[comp][ind] = adjustToward(smoothDeltas[comp][ind], 0, deltaTime);
                     levelDeltas[comp][ind] = adjustToward(levelDeltas[comp][ind], 0, deltaTime);
                     if (smoothDeltas[comp][ind] == 0 && levelDeltas[comp][ind] == 0)
