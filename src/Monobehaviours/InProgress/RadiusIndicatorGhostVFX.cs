@@ -17,10 +17,10 @@ namespace ValheimMod.Monobehaviours.InProgress
          * Attach RadiusIndicatorGhostVFX and set it's radiusConfigKey to the width setting (example: ConfigLoader.getFloat("PindicatorWidth"))
          */
 
-        public string radiusConfigKey = "";
         /// <summary>
         /// Read on every Update, so config changes apply live. Must name an existing float setting.
         /// </summary>
+        public string radiusConfigKey = "";
         private List<ParticleSystem> pSystems = new List<ParticleSystem>();
 
         private Dictionary<ParticleSystem, float> originalRadii = new Dictionary<ParticleSystem, float>();
