@@ -116,8 +116,8 @@ namespace ValheimMod.Monobehaviours
                             {
                                 CanopyRune_OldNoRainshadow.particles = new ParticleSystem.Particle[particleSystem.particleCount];
                             }
-                            int num = particleSystem.GetParticles(CanopyRune_OldNoRainshadow.particles);
-                            for (int i = 0; i < num; i++)
+                            int count = particleSystem.GetParticles(CanopyRune_OldNoRainshadow.particles);
+                            for (int i = 0; i < count; i++)
                             {
                                 // Half the start size is used as the particle's radius, so
                                 // particles only partly inside the dome also count.
@@ -130,7 +130,7 @@ namespace ValheimMod.Monobehaviours
                             }
                             // The changed lifetimes only take effect once the particles are
                             // written back.
-                            particleSystem.SetParticles(CanopyRune_OldNoRainshadow.particles, num);
+                            particleSystem.SetParticles(CanopyRune_OldNoRainshadow.particles, count);
                         }
                     }
                 }

@@ -113,8 +113,8 @@ namespace ValheimMod.ScriptableObjects
         /// </summary>
         public static Vector2Int getCell(Vector3 position) {
             int cellSize = iceCellScale;
-            int cellX = (int) (Math.Floor((double)(position[0] / cellSize)) * cellSize);
-            int cellZ = (int) (Math.Floor((double)(position[2] / cellSize)) * cellSize);
+            int cellX = (int) (Math.Floor(position[0] / cellSize) * cellSize);
+            int cellZ = (int) (Math.Floor(position[2] / cellSize) * cellSize);
 
             return new Vector2Int(cellX, cellZ);
         }
