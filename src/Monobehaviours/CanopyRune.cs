@@ -163,8 +163,8 @@ namespace ValheimMod.Monobehaviours
             {
 				return true;
             }
-			bool thingAboveCanopy = location.y <= transform.position.y && Utils.DistanceXZ(location, transform.position) < effectRadius;
-			return thingAboveCanopy;
+			bool thingBelowCanopy = location.y <= transform.position.y && Utils.DistanceXZ(location, transform.position) < effectRadius;
+			return thingBelowCanopy;
 		}
 
 		public static bool isPointInRangeOfAny(Vector3 location, CanopyRune except = null)

@@ -285,8 +285,8 @@ namespace ValheimMod.Monobehaviours
             {
                 return true;
             }
-            bool thingAboveCanopy = location.y <= transform.position.y && Utils.Utils.DistanceXZ(location, transform.position) < effectRadius;
-            return thingAboveCanopy;
+            bool thingBelowCanopy = location.y <= transform.position.y && Utils.Utils.DistanceXZ(location, transform.position) < effectRadius;
+            return thingBelowCanopy;
         }
 
         /// <summary>
