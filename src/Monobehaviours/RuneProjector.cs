@@ -215,9 +215,9 @@ namespace ValheimMod.Monobehaviours
                 // A normal pointing straight up keeps identity, because LookRotation along the up
                 // vector is degenerate. Other surfaces face along the normal, tipped -90 on X and
                 // 180 on Y.
-                Quaternion x = (ray.hitInfo.normal.y == 1.0) ? Quaternion.identity : Quaternion.Euler(-90f, 180f, 0.0f);
-                Quaternion y = (ray.hitInfo.normal.y == 1.0) ? Quaternion.identity : Quaternion.LookRotation(ray.hitInfo.normal, Vector3.up);
-                ghost.transform.rotation = y * x;
+                Quaternion tilt = (ray.hitInfo.normal.y == 1.0) ? Quaternion.identity : Quaternion.Euler(-90f, 180f, 0.0f);
+                Quaternion facing = (ray.hitInfo.normal.y == 1.0) ? Quaternion.identity : Quaternion.LookRotation(ray.hitInfo.normal, Vector3.up);
+                ghost.transform.rotation = facing * tilt;
             }
 
             //the *green wireframe outline when there are no blocking colliders near it.
