@@ -163,7 +163,6 @@ public class WearNTear : MonoBehaviour, IDestructible
         m_colliders.AddRange(GetComponentsInChildren<Collider>(true));
     }
 
-
     public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("health", m_health) : m_health;
     public float GetHealthPercentage() => Mathf.Clamp01(GetHealth() / m_health);
 
@@ -443,7 +442,6 @@ public class Player : Humanoid
         if (m_shownTutorials.Contains(name) && !force) return;
         if (Tutorial.instance != null && Tutorial.instance.ShowText(name)) m_shownTutorials.Add(name);
     }
-
 
     /// <summary>Each item that enters the inventory becomes a known material.</summary>
     private void OnInventoryChanged()

@@ -56,7 +56,7 @@ public class ItemDrop : MonoBehaviour
 
         public float GetMaxDurability() => GetMaxDurability(m_quality);
         public float GetMaxDurability(int quality) => m_shared.m_maxDurability + Mathf.Max(0, quality - 1) * m_shared.m_durabilityPerLevel;
-            public Sprite GetIcon() => m_shared.m_icons.Length > m_variant ? m_shared.m_icons[m_variant] : null;
+        public Sprite GetIcon() => m_shared.m_icons.Length > m_variant ? m_shared.m_icons[m_variant] : null;
         public float GetWeight() => m_shared.m_weight * m_stack;
         public bool IsEquipable() => m_shared.m_itemType == ItemType.Tool || m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeapon || m_shared.m_itemType == ItemType.Torch || m_shared.m_itemType == ItemType.Shield;
     }
@@ -279,7 +279,6 @@ public class Piece : MonoBehaviour
 
     /// <summary>Marks the placement ghost red or not; nothing is drawn here.</summary>
     public void SetInvalidPlacementHeightlight(bool enabled) { }
-
 }
 
 public class PieceTable : MonoBehaviour

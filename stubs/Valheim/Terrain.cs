@@ -580,7 +580,6 @@ public class InstanceRenderer : MonoBehaviour
 {
     private Matrix4x4[] m_instances = new Matrix4x4[0];
     private int m_instanceCount;
-
 }
 
 /// <summary>Grass and small clutter; resetting an area regrows it.</summary>
