@@ -34,8 +34,7 @@ namespace ValheimMod.Setup
         /// </summary>
         public static void cacheConfig()
         {
-            clientConfig = parseConfig(AssetLoader.ReadEmbeddedResource(InternalConfigName)
-                .Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
+            clientConfig = parseInternalConfig();
             // Server file is read after the player file, so its keys override the player's.
             mergeDictionaries(clientConfig, loadConfigFiles(ClientConfigName, ServerConfigName));
 
@@ -55,10 +54,19 @@ namespace ValheimMod.Setup
         private static void cacheServerConfig()
         {
             Debug.Log($"Caching server config");
-            serverConfig = parseConfig(AssetLoader.ReadEmbeddedResource(InternalConfigName)
-                .Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
+            serverConfig = parseInternalConfig();
             mergeDictionaries(serverConfig, loadConfigFiles(ServerConfigName));
             ZNetPatch.sendConfigFromServer(serializeServerConfig());
+        }
+
+        /// <summary>
+        /// The built-in defaults embedded in the mod, the first layer of both the player's and the
+        /// server's settings.
+        /// </summary>
+        private static Dictionary<string, string> parseInternalConfig()
+        {
+            return parseConfig(AssetLoader.ReadEmbeddedResource(InternalConfigName)
+                .Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
         }
 
         /// <summary>
