@@ -16,11 +16,12 @@ namespace ValheimMod
 
         public static float getEnergyCost(Piece piece)
         {
-            string costName = "energyCost_" + Utils.GetPrefabName(piece.gameObject);
+            string prefabName = Utils.GetPrefabName(piece.gameObject);
+            string costName = "energyCost_" + prefabName;
             // A missing cost key means the rune is free.
             float cost = ConfigLoader.containsKey(costName, false) ? ConfigLoader.getFloat(costName, false) : 0f;
             // The match skips both the config cost and size scaling.
-            if (Utils.GetPrefabName(piece.gameObject).Equals("runemagic_passive_Decumberance"))
+            if (prefabName.Equals("runemagic_passive_Decumberance"))
             {
                 return ScriptableObjects.SE_Decumberance.getCostPerSecond(Player.m_localPlayer);
             }
